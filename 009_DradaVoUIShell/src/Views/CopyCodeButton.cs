@@ -1,0 +1,67 @@
+namespace DradaVo.UI.Shell.Views;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using DradaVo.UI.Shell.Theme;
+
+/// <summary>
+/// After a successful copy the label keeps its tick and success colour; only a failed copy clears
+/// it.
+/// </summary>
+public sealed class CopyCodeButton : Button
+{
+    private bool _copied;
+
+    public static ThemeManager? Theme { get; set; }
+
+    public string Payload { get; set; } = string.Empty;
+
+    public string Label { get; set; } = "复制";
+
+    public CopyCodeButton()
+    {
+        if (Theme != null)
+        {
+            // Theme is read once here; a theme assigned after construction is not followed.
+            Theme.VariantChanged += _ => Apply();
+        }
+
+        Content = Label;
+        Padding = new Thickness(7, 3, 7, 3);
+        Cursor = Cursors.Hand;
+        Focusable = false;
+        Click += OnClick;
+        Loaded += (_, _) => Apply();
+    }
+
+    private void Apply()
+    {
+        Content = _copied ? "✓ " + Label : Label;
+        FontSize = Theme?.SizeOf("Micro") ?? 11;
+        Foreground = Theme?.BrushOf(_copied ? "Success" : "TextSecondary") ?? Brushes.Gray;
+        Background = Theme?.BrushOf("ControlBackground") ?? Brushes.Transparent;
+    }
+
+    private void OnClick(object sender, RoutedEventArgs e)
+    {
+        // An empty payload does nothing and leaves the current state unchanged.
+        if (string.IsNullOrEmpty(Payload))
+        {
+            return;
+        }
+
+        try
+        {
+            Clipboard.SetText(Payload);
+            _copied = true;
+            Apply();
+        }
+        catch (Exception)
+        {
+            _copied = false;
+            Apply();
+        }
+    }
+}

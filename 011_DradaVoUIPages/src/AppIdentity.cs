@@ -1,0 +1,6 @@
+namespace DradaVo.UI.Pages;
+
+internal static class AppIdentity
+{
+    public const string DisplayName = "DradaVo";
+}

@@ -1,0 +1,8 @@
+namespace DradaVo.UI.Pages;
+
+public enum ChordOutcome
+{
+    UseAsIs,
+    FallBackToDefault,
+    KeepCurrent,
+}

@@ -1,0 +1,6 @@
+namespace DradaVo.UI.Pages;
+
+public interface IClipboard
+{
+    void SetText(string text);
+}

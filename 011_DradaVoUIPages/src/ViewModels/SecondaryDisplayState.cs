@@ -1,0 +1,8 @@
+namespace DradaVo.UI.Pages.ViewModels;
+
+public enum SecondaryDisplayState
+{
+    Unknown,
+    Present,
+    Absent,
+}
