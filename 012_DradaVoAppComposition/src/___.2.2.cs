@@ -1,5 +1,4 @@
 using System.Globalization;
-using DradaVo.Core.Abstractions.Updates;
 namespace DradaVo.App.Composition;
 /// <summary>更新清单。</summary>
 public sealed record 更新清单(string Version, string Build, string DownloadUrl, string ReleaseNotes, bool Mandatory);

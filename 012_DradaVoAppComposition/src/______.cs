@@ -1,4 +1,3 @@
-using DradaVo.Core.Abstractions.Updates;
 namespace DradaVo.App.Composition;
 /// <summary>更新弹框决策。</summary>
 public static class 更新弹框决策

@@ -1,0 +1,27 @@
+using DradaVo.Core.Contracts;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DradaVo.App.Composition;
+
+/// <summary>
+/// **不需要 WPF 的全部轨道** —— App 在这份清单之上补它自己的 WPF 轨道；
+/// 测试拿同一份清单在没有 WPF 的机器上装配、核对。
+/// </summary>
+public static class 核心接线
+{
+    /// <param name="投递">要投递器的轨道从这里领（缝名见 投递缝表）。</param>
+    /// <param name="目录">日志、偏好、密存都写这里；App 传 数据目录.路径。</param>
+    public static IReadOnlyList<接线项> 轨道(投递记账 投递, string 目录) =>
+    [
+        new("012", "平台端口", s =>
+        {
+            s.AddSingleton<ILogSink>(new 文件日志(目录));
+            s.AddSingleton<IPreferences>(new 偏好文件(目录));
+            s.AddSingleton<IClock, 系统时钟>();
+            s.AddSingleton<IScheduler>(sp => new 线程池调度器(sp.GetRequiredService<ILogSink>().Write));
+            s.AddSingleton<IHttpTransport, Http传输>();
+            s.AddSingleton<IWebSocketFactory, WebSocket工厂>();
+            s.AddSingleton<IAppInfo>(sp => new 应用信息(sp.GetRequiredService<ILogSink>().Write));
+        }),
+    ];
+}
