@@ -1,6 +1,7 @@
 using System.Windows;
 using DradaVo.App.Composition;
 using DradaVo.Core.Contracts;
+using DradaVo.Platform.Power;
 using DradaVo.Platform.Window;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -39,10 +40,36 @@ public partial class DesktopApp : Application
         }
 
         StartUpdateChecks(log);
+        StartLicence(log);
     }
 
     /// <summary>需要 WPF 或 Win32 的轨道，接在 核心接线.轨道 之后。</summary>
-    private IEnumerable<接线项> WpfTracks(投递记账 post) => [];
+    private IEnumerable<接线项> WpfTracks(投递记账 post) =>
+    [
+        new("006", "Win32 端口", s => s.AddSingleton<ISystemWakeNotifier, SystemWakeNotifier>()),
+    ];
+
+    /// <summary>
+    /// 校验本地会话：有效就起心跳；被强制下线就退出；失效就回到未授权状态。没有有效授权时停在日志里那一行。
+    /// </summary>
+    private async void StartLicence(ILogSink log)
+    {
+        var license = _services!.GetRequiredService<ILicenseService>();
+        license.LicenseForceQuit += () =>
+        {
+            log.Write("[App] 授权被强制下线，退出");
+            Shutdown();
+        };
+        license.LicenseExpired += () => log.Write("[App] 授权已失效，回到未授权状态");
+        if (await license.ValidateSessionAsync())
+        {
+            license.StartHeartbeat(immediate: false);
+            log.Write("[App] 授权有效");
+            return;
+        }
+
+        log.Write("[App] 未授权：等待卡密登录。" + license.LastError);
+    }
 
     private void StartUpdateChecks(ILogSink log)
     {

@@ -31,8 +31,9 @@ public sealed class StubTransport : IHttpTransport
         return Task.FromResult(ServerFor(request).Stream(request, PathOf(request)));
     }
 
+    /// <summary>A server that is offline cannot be reached, like one that does not exist.</summary>
     private StubServer ServerFor(HttpRequest request)
-        => _servers.FirstOrDefault(s => request.Url.StartsWith(s.BaseUrl, StringComparison.OrdinalIgnoreCase))
+        => _servers.FirstOrDefault(s => s.Online && request.Url.StartsWith(s.BaseUrl, StringComparison.OrdinalIgnoreCase))
            ?? throw new NetworkException(NetworkErrorKind.连不上, "连不上：" + request.Url);
 
     private static string PathOf(HttpRequest request) => new Uri(request.Url).AbsolutePath;
@@ -46,6 +47,8 @@ public abstract class StubServer
     protected StubServer(string baseUrl) => BaseUrl = baseUrl;
 
     public string BaseUrl { get; }
+
+    public bool Online { get; set; } = true;
 
     public abstract HttpResponse Answer(HttpRequest request, string path);
 

@@ -27,6 +27,7 @@ public sealed record LicenseModule(
     /// <param name="appVersion">客户端版本头（null 时回退到模块常量）</param>
     /// <param name="log">诊断日志出口</param>
     /// <param name="redeemChannel">兑换通道（非 null 时才构造兑换服务）</param>
+    /// <param name="post">通知投递器，交给许可证服务</param>
     /// <returns>模块服务集合</returns>
     public static LicenseModule Create(
         IHttpTransport http,
@@ -40,7 +41,8 @@ public sealed record LicenseModule(
         ISessionSettlement settlement,
         string? appVersion = null,
         Action<string>? log = null,
-        IAgentRedeemChannel? redeemChannel = null)
+        IAgentRedeemChannel? redeemChannel = null,
+        Action<Action>? post = null)
     {
         // Only null triggers the fallback, giving "5.01 (4)"; an empty appVersion is sent as it
         // is.
@@ -48,7 +50,7 @@ public sealed record LicenseModule(
         // Settlement is passed as a lambda so the license service reads it lazily. The same
         // clientVersion string goes to both the license and gateway-token services.
         var license = new LicenseService(http, clock, scheduler, secure, prefs, device, integrity, wake,
-            () => settlement, clientVersion, log);
+            () => settlement, clientVersion, log, post);
         var gatewayToken = new GatewayTokenService(http, clock, secure, prefs, device, clientVersion, log);
         // Without a redeem channel, Redeem stays null, so callers must check it before use.
         var redeem = redeemChannel is null

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading.Tasks;
 using DradaVo.Core.Contracts;
+using LicenseException = DradaVo.Core.Contracts.LicenseException;
 
 namespace DradaVo.Core.License;
 

@@ -1,4 +1,5 @@
 using DradaVo.Core.Contracts;
+using DradaVo.Core.License;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DradaVo.App.Composition;
@@ -22,6 +23,10 @@ public static class 核心接线
             s.AddSingleton<IHttpTransport, Http传输>();
             s.AddSingleton<IWebSocketFactory, WebSocket工厂>();
             s.AddSingleton<IAppInfo>(sp => new 应用信息(sp.GetRequiredService<ILogSink>().Write));
+            s.AddSingleton<ISecureStore>(new 密存(目录));
+            s.AddSingleton<IDeviceIdentityProvider>(new 设备身份(目录));
+            s.AddSingleton<IIntegrityGuard, 完整性自检>();
         }),
+        new("008", "授权", s => s.AddLicense(投递.给("AddLicense"))),
     ];
 }
