@@ -1,6 +1,7 @@
 using System.Windows;
 using DradaVo.App.Composition;
 using DradaVo.Core.Contracts;
+using DradaVo.Platform.Dialogs;
 using DradaVo.Platform.Power;
 using DradaVo.Platform.Window;
 using Microsoft.Extensions.DependencyInjection;
@@ -46,7 +47,11 @@ public partial class DesktopApp : Application
     /// <summary>需要 WPF 或 Win32 的轨道，接在 核心接线.轨道 之后。</summary>
     private IEnumerable<接线项> WpfTracks(投递记账 post) =>
     [
-        new("006", "Win32 端口", s => s.AddSingleton<ISystemWakeNotifier, SystemWakeNotifier>()),
+        new("006", "Win32 端口", s =>
+        {
+            s.AddSingleton<ISystemWakeNotifier, SystemWakeNotifier>();
+            s.AddSingleton<IFilePicker, ResumeFilePicker>();
+        }),
     ];
 
     /// <summary>

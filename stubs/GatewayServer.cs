@@ -23,6 +23,11 @@ public sealed class GatewayServer : SealedServer
     /// <summary>Every key handed out; the chat stand-in accepts only these.</summary>
     public HashSet<string> IssuedKeys { get; } = new(StringComparer.Ordinal);
 
+    public bool Issued(string? key)
+    {
+        lock (_byToken) return key is not null && IssuedKeys.Contains(key);
+    }
+
     public override HttpResponse Answer(HttpRequest request, string path)
     {
         var token = JsonMap.String(Open(request), "token");

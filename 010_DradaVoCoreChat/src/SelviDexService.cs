@@ -78,7 +78,7 @@ public sealed partial class SelviDexService : IAIChat, ICancellableAnalysis
     {
         var ctx = _context.PromptContextBlock(lang);
         var codingLang = _context.State.CodingLanguage;
-        var sessionBlock = _session.ContextBlockForAI(includeQA: true);
+        var sessionBlock = _session.ContextBlockForAI(includeActiveCode: true);
         return Prompts.Core(codingLang, lang) + Prompts.ContextBlock(ctx, lang) + Prompts.SessionBlock(sessionBlock) +
                Prompts.LiveBlock(liveNote, lang);
     }

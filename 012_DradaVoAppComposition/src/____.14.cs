@@ -1,5 +1,8 @@
+using DradaVo.Chat.Pdf;
+using DradaVo.Core.Chat;
 using DradaVo.Core.Contracts;
 using DradaVo.Core.License;
+using DradaVo.Platform.Capture;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DradaVo.App.Composition;
@@ -26,7 +29,18 @@ public static class 核心接线
             s.AddSingleton<ISecureStore>(new 密存(目录));
             s.AddSingleton<IDeviceIdentityProvider>(new 设备身份(目录));
             s.AddSingleton<IIntegrityGuard, 完整性自检>();
+            s.AddSingleton<IResumeStore>(new 简历存储(目录));
+            s.AddSingleton(sp => new 语言偏好(sp.GetRequiredService<IPreferences>()));
+            s.AddSingleton<ILanguagePreferences>(sp => sp.GetRequiredService<语言偏好>());
+            s.AddSingleton<IUiLanguageObservable>(sp => sp.GetRequiredService<语言偏好>());
         }),
         new("008", "授权", s => s.AddLicense(投递.给("AddLicense"))),
+        new("010", "对话", s => s.AddChat(投递.给("AddChat"))),
+        new("001", "PDF 简历", s => s.AddPdfResumeImport()),
+        new("004", "图像再压缩", s => s.AddSingleton<IImageRecompressor>(sp =>
+        {
+            CaptureLog.Sink = sp.GetService<ILogSink>();
+            return new ImageRecompressor();
+        })),
     ];
 }

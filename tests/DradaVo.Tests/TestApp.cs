@@ -15,13 +15,16 @@ internal sealed class TestApp : IDisposable
     {
         Scheduler = new ManualScheduler(Clock);
         Gateway = new GatewayServer(Clock);
-        Http = new StubTransport(LicenseServer, Gateway);
+        Chat = new ChatServer(Gateway);
+        Http = new StubTransport(LicenseServer, Gateway, Chat);
         var services = new ServiceCollection();
         Ledger = 装配核心.装配(services, new 接线包(核心接线.轨道(new 投递记账(a => a()), Dir), TestStealth.Declaration(real: true), [], []));
         services.AddSingleton<IHttpTransport>(Http);
         services.AddSingleton<IClock>(Clock);
         services.AddSingleton<IScheduler>(Scheduler);
         services.AddSingleton<ISystemWakeNotifier>(Wake);
+        services.AddSingleton<IFilePicker>(Picker);
+        services.AddSingleton<IPanelHost>(Panels);
         replace?.Invoke(services);
         Services = services.BuildServiceProvider();
     }
@@ -37,6 +40,12 @@ internal sealed class TestApp : IDisposable
     public LicenseServer LicenseServer { get; } = new();
 
     public GatewayServer Gateway { get; }
+
+    public ChatServer Chat { get; }
+
+    public StubFilePicker Picker { get; } = new();
+
+    public StubPanelHost Panels { get; } = new();
 
     public StubTransport Http { get; }
 
