@@ -1,6 +1,7 @@
 using System.Windows;
 using DradaVo.App.Composition;
 using DradaVo.Core.Contracts;
+using DradaVo.Platform.Audio;
 using DradaVo.Platform.Dialogs;
 using DradaVo.Platform.Power;
 using DradaVo.Platform.Window;
@@ -51,6 +52,7 @@ public partial class DesktopApp : Application
         {
             s.AddSingleton<ISystemWakeNotifier, SystemWakeNotifier>();
             s.AddSingleton<IFilePicker, ResumeFilePicker>();
+            s.AddAudio(post.给("AddAudio"));
         }),
     ];
 

@@ -15,8 +15,6 @@ public sealed class StubTransport : IHttpTransport
     /// <summary>Every request sent, in order.</summary>
     public List<HttpRequest> Requests { get; } = [];
 
-    public void Add(StubServer server) => _servers.Add(server);
-
     public Task<HttpResponse> SendAsync(HttpRequest request, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();

@@ -1,3 +1,7 @@
+using System;
+using System.ComponentModel;
+using System.Threading.Tasks;
+
 namespace DradaVo.Core.Contracts;
 
 /// <summary>
@@ -5,10 +9,85 @@ namespace DradaVo.Core.Contracts;
 /// </summary>
 public interface ITranscribeSession
 {
+    Task<RealtimeCredential> CreateSessionAsync(AppLang language);
+
+    /// <summary>Settles the seconds used; onDone runs once, whatever the outcome.</summary>
+    void EndSession(string sessionId, int secondsUsed, Action? onDone = null);
+
+    /// <summary>Retries a settlement that did not land earlier.</summary>
+    void SettlePendingIfNeeded();
 }
 
 /// <summary>
-/// What can be read of the orchestrator, and it notifies. Taken from IUiCommands.State.
+/// The cloud realtime transcription channel. Notifies State, LiveTranscript and FinalTranscript.
+/// </summary>
+public interface IRealtimeTranscribe : INotifyPropertyChanged
+{
+    RealtimeState State { get; }
+
+    string LiveTranscript { get; }
+
+    string FinalTranscript { get; }
+
+    Task StartAsync(AppLang language);
+
+    /// <summary>Begins a new turn; audio of earlier turns no longer counts.</summary>
+    void StartTurn();
+
+    /// <summary>One frame of 24 kHz mono 16-bit little-endian PCM.</summary>
+    void AppendPcm16(ReadOnlyMemory<byte> frame);
+
+    /// <summary>Commits the turn and waits for its transcript; null sends the caller to the local path.</summary>
+    Task<string?> FinishCurrentTurnAsync(int waitForFinalMs = 3000);
+
+    void CancelTurn();
+
+    void Stop();
+}
+
+/// <summary>
+/// Turns the meeting's speaker audio into question text. Notifies every property.
+/// </summary>
+public interface IQuestionListener : INotifyPropertyChanged
+{
+    bool IsRunning { get; }
+
+    bool IsCapturingQuestion { get; }
+
+    string LiveTranscript { get; }
+
+    string LastQuestion { get; }
+
+    string StatusText { get; }
+
+    float Level { get; }
+
+    /// <summary>When on, a question is committed after a silence gap and raised as OnUtteranceReady.</summary>
+    bool AutoCommitEnabled { get; set; }
+
+    event Action<string>? OnUtteranceReady;
+
+    void Start(TimeSpan delay);
+
+    void Stop();
+
+    void StartQuestionCapture();
+
+    Task<string?> FinishQuestionCaptureAsync();
+
+    void PauseRecognitionKeepingStream();
+
+    void ResumeRecognition();
+}
+
+public interface IQuestionCaptureOutcome
+{
+    /// <summary>Says whether the finished capture produced a question.</summary>
+    void ReportCaptureOutcome(bool gotQuestion);
+}
+
+/// <summary>
+/// What the orchestrator is doing, and it notifies. Taken from IUiCommands.State.
 /// </summary>
 public interface IOrchestratorState
 {

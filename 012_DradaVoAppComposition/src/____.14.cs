@@ -1,7 +1,9 @@
 using DradaVo.Chat.Pdf;
+using DradaVo.Core.Asr;
 using DradaVo.Core.Chat;
 using DradaVo.Core.Contracts;
 using DradaVo.Core.License;
+using DradaVo.Core.Realtime;
 using DradaVo.Platform.Capture;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -37,6 +39,8 @@ public static class 核心接线
         new("008", "授权", s => s.AddLicense(投递.给("AddLicense"))),
         new("010", "对话", s => s.AddChat(投递.给("AddChat"))),
         new("001", "PDF 简历", s => s.AddPdfResumeImport()),
+        new("013", "实时转写与听题", s => s.AddRealtime(投递.给("AddRealtime"))),
+        new("007", "本地识别", s => s.AddLocalAsr()),
         new("004", "图像再压缩", s => s.AddSingleton<IImageRecompressor>(sp =>
         {
             CaptureLog.Sink = sp.GetService<ILogSink>();

@@ -51,6 +51,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 		// The delegate is kept in a field so the same instance can be unsubscribed in Dispose.
 		_onListenLanguageChanged = _ => ReloadSpeechLocaleIfNeeded();
 		_lang.OnListenLanguageChanged += _onListenLanguageChanged;
+		_realtime.PropertyChanged += OnRealtimeChanged;
 	}
 
 	public void Dispose()
@@ -61,6 +62,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 		_capture.OnFrame -= HandleFrame;
 		_capture.OnStreamStopped -= HandleStreamStopped;
 		_lang.OnListenLanguageChanged -= _onListenLanguageChanged;
+		_realtime.PropertyChanged -= OnRealtimeChanged;
 		Stop();
 	}
 
@@ -170,6 +172,8 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 			if (!string.IsNullOrWhiteSpace(finalText))
 				_currentUtterance = finalText!;
 		}
+		else if (!UseLocal && await _realtime.FinishCurrentTurnAsync() is { } realtimeText)
+			_currentUtterance = realtimeText;
 
 		FinalizeCurrentSessionSegment();
 		_whisperSamples.Clear();
@@ -376,6 +380,20 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 				BeginRecognition(force: true);
 			});
 		}
+	}
+
+	// The realtime channel is this machine's recognizer: its live text, final text and failures come
+	// back into this state machine through the scheduler, like every other callback.
+	private void OnRealtimeChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+	{
+		var live = _realtime.LiveTranscript;
+		var final = _realtime.FinalTranscript;
+		if (e.PropertyName == nameof(IRealtimeTranscribe.LiveTranscript) && live.Length > 0)
+			_scheduler.After(TimeSpan.Zero, () => HandleRecognizerResult(live, false, null));
+		else if (e.PropertyName == nameof(IRealtimeTranscribe.FinalTranscript) && final.Length > 0)
+			_scheduler.After(TimeSpan.Zero, () => HandleRecognizerResult(final, true, null));
+		else if (e.PropertyName == nameof(IRealtimeTranscribe.State) && _realtime.State is RealtimeState.Failed failed)
+			_scheduler.After(TimeSpan.Zero, () => HandleRecognizerResult(null, false, failed.Reason));
 	}
 
 	private void HandleFrame(PcmFrame frame)
@@ -588,6 +606,8 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 
 		_whisperPartialTimer?.Dispose(); _whisperPartialTimer = null;
 		_log.Write($"{M} no local recognizer (whisper ready={_local.IsReady}, listen={_lang.ListenLanguage}); relying on realtime");
+		_realtime.StartTurn();
+		RunDetached(_realtime.StartAsync(_lang.ListenLanguage), "realtime start");
 		_isRebuildingSpeech = false;
 		StatusText = Tr("监听会议扬声器中", "Listening to meeting speaker");
 	}

@@ -85,10 +85,10 @@ public sealed class TranscribeSessionService : ITranscribeSession
 
         var websocket = SafeWebSocketUrl(JsonMap.String(json, "websocket_url"));
         return new RealtimeCredential(
-            sessionId: sessionId!,
-            clientSecret: secret!,
-            model: JsonMap.String(json, "model") ?? "gpt-live-transcribe",
-            websocketUrl: websocket);
+            SessionId: sessionId!,
+            ClientSecret: secret!,
+            Model: JsonMap.String(json, "model") ?? "gpt-live-transcribe",
+            WebSocketUrl: websocket);
     }
 
     public void EndSession(string sessionId, int secondsUsed, Action? onDone = null)
@@ -227,11 +227,11 @@ public sealed class TranscribeSessionService : ITranscribeSession
             ?? throw SessionErrors.InvalidResponse();
         var envelope = new Dictionary<string, object?> { ["v"] = 2, ["payload"] = sealed_ };
         return new HttpRequest(
-            method: "POST",
-            url: "https://dradavo.example" + path,
-            headers: new Dictionary<string, string> { ["Content-Type"] = "application/json" },
-            body: Encoding.UTF8.GetBytes(JsonMap.Serialize(envelope)),
-            timeout: timeout);
+            Method: "POST",
+            Url: "https://dradavo.example" + path,
+            Headers: new Dictionary<string, string> { ["Content-Type"] = "application/json" },
+            Body: Encoding.UTF8.GetBytes(JsonMap.Serialize(envelope)),
+            Timeout: timeout);
     }
 
     private IReadOnlyDictionary<string, object> OpenEnvelope(ReadOnlyMemory<byte> data)

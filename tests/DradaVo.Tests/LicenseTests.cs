@@ -1,12 +1,11 @@
 using DradaVo.Core.Contracts;
 using DradaVo.Core.License;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace DradaVo.Tests;
 
 public sealed class LicenseTests : IDisposable
 {
-    private readonly TestApp _app = new(s => s.AddSingleton<ISessionSettlement>(new CountingSettlement()));
+    private readonly TestApp _app = new();
 
     public void Dispose() => _app.Dispose();
 
@@ -82,7 +81,6 @@ public sealed class LicenseTests : IDisposable
         _app.Scheduler.Advance(TimeSpan.FromMinutes(2));
         Assert.False(License.IsLicensed);
         Assert.Equal(1, expired);
-        Assert.Equal(1, ((CountingSettlement)_app.Get<ISessionSettlement>()).Calls);
     }
 
     [Fact]
@@ -94,13 +92,6 @@ public sealed class LicenseTests : IDisposable
         Assert.Equal(1, LicenseExpiry.StatusOf(true, "2026-12-14T02:00:00.5Z", now).Days);
         Assert.Equal(LicenseExpiry.LicenseExpiryKind.Permanent, LicenseExpiry.StatusOf(true, " ", now).Kind);
         Assert.Equal(LicenseExpiry.LicenseExpiryKind.NotActivated, LicenseExpiry.StatusOf(false, "2030-01-01T00:00:00Z", now).Kind);
-    }
-
-    private sealed class CountingSettlement : ISessionSettlement
-    {
-        public int Calls { get; private set; }
-
-        public void SettleBlocking(TimeSpan timeout) => Calls++;
     }
 }
 

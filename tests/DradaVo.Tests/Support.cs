@@ -92,3 +92,26 @@ internal sealed class TestWake : ISystemWakeNotifier
 
     public void Raise() => OnWake?.Invoke();
 }
+
+/// <summary>Test audio: a sine tone, then silence, as 16-bit PCM WAV bytes.</summary>
+internal static class Wav
+{
+    public static byte[] Tone(double seconds, double frequency = 440, double amplitude = 0.5, int rate = 48000, int channels = 2, double silenceSeconds = 0)
+    {
+        var frames = (int)(seconds * rate);
+        var total = frames + (int)(silenceSeconds * rate);
+        var data = new byte[total * channels * 2];
+        for (var f = 0; f < frames; f++)
+        {
+            var v = (short)(Math.Sin(2 * Math.PI * frequency * f / rate) * amplitude * 32767);
+            for (var c = 0; c < channels; c++) BitConverter.TryWriteBytes(data.AsSpan((f * channels + c) * 2), v);
+        }
+        using var ms = new MemoryStream();
+        using var w = new BinaryWriter(ms);
+        w.Write("RIFF"u8); w.Write(36 + data.Length); w.Write("WAVE"u8);
+        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)channels); w.Write(rate);
+        w.Write(rate * channels * 2); w.Write((short)(channels * 2)); w.Write((short)16);
+        w.Write("data"u8); w.Write(data.Length); w.Write(data);
+        return ms.ToArray();
+    }
+}

@@ -16,7 +16,8 @@ internal sealed class TestApp : IDisposable
         Scheduler = new ManualScheduler(Clock);
         Gateway = new GatewayServer(Clock);
         Chat = new ChatServer(Gateway);
-        Http = new StubTransport(LicenseServer, Gateway, Chat);
+        Sockets = new RealtimeSockets(Sessions);
+        Http = new StubTransport(LicenseServer, Gateway, Chat, Sessions, Whisper);
         var services = new ServiceCollection();
         Ledger = 装配核心.装配(services, new 接线包(核心接线.轨道(new 投递记账(a => a()), Dir), TestStealth.Declaration(real: true), [], []));
         services.AddSingleton<IHttpTransport>(Http);
@@ -25,6 +26,9 @@ internal sealed class TestApp : IDisposable
         services.AddSingleton<ISystemWakeNotifier>(Wake);
         services.AddSingleton<IFilePicker>(Picker);
         services.AddSingleton<IPanelHost>(Panels);
+        services.AddSingleton<IWebSocketFactory>(Sockets);
+        services.AddSingleton<ISystemAudioCapture>(Audio);
+        services.AddSingleton(Whisper);
         replace?.Invoke(services);
         Services = services.BuildServiceProvider();
     }
@@ -42,6 +46,14 @@ internal sealed class TestApp : IDisposable
     public GatewayServer Gateway { get; }
 
     public ChatServer Chat { get; }
+
+    public RealtimeSessionServer Sessions { get; } = new();
+
+    public RealtimeSockets Sockets { get; }
+
+    public WhisperServer Whisper { get; } = new();
+
+    public StubAudioDevice Audio { get; } = new();
 
     public StubFilePicker Picker { get; } = new();
 
@@ -64,6 +76,25 @@ internal sealed class TestApp : IDisposable
     {
         Secure.Write(SecureKey.LicenseSession, token);
         return this;
+    }
+
+    /// <summary>
+    /// Starts behind the licence the way the program itself does after a restart with the licence
+    /// server out of reach: a stored session is kept within the offline grace.
+    /// </summary>
+    public async Task<TestApp> BehindLicenceAsync()
+    {
+        WithSession();
+        LicenseServer.Online = false;
+        Assert.True(await Get<ILicenseService>().ValidateSessionAsync());
+        return this;
+    }
+
+    /// <summary>Waits for work that runs off the test's thread (WebSocket receive loops).</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 500 && !done(); i++) await Task.Delay(10);
+        Assert.True(done());
     }
 
     public void Dispose() => Services.Dispose();
