@@ -5,6 +5,9 @@ using DradaVo.Platform.Audio;
 using DradaVo.Platform.Dialogs;
 using DradaVo.Platform.Power;
 using DradaVo.Platform.Window;
+using DradaVo.UI.Shell.Pure;
+using DradaVo.UI.Shell.Theme;
+using DradaVo.UI.Shell.Views;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DradaVo;
@@ -18,6 +21,7 @@ public partial class DesktopApp : Application
     public const string ManifestUrlKey = "com.dradavo.app.updateManifestUrl";
 
     private ServiceProvider? _services;
+    private ThemeManager? _theme;
     private 定时更新? _updates;
     private bool _shuttingDown;
     private bool _shutDown;
@@ -26,6 +30,10 @@ public partial class DesktopApp : Application
     {
         base.OnStartup(e);
         Dispatcher.ShutdownStarted += (_, _) => _shuttingDown = true;
+        _theme = new ThemeManager(new SystemThemeSource());
+        _theme.AttachTo(this);
+        RichAnswerView.Theme = _theme;
+        CopyCodeButton.Theme = _theme;
 
         var post = new 投递记账(PostToUi);
         var services = new ServiceCollection();
@@ -54,6 +62,14 @@ public partial class DesktopApp : Application
             s.AddSingleton<IFilePicker, ResumeFilePicker>();
             s.AddAudio(post.给("AddAudio"));
         }),
+        new("009", "面板外壳", s =>
+        {
+            s.AddSingleton<ToolbarViewModel>();
+            s.AddTransient<IPanelContent, ToolbarView>();
+            s.AddSingleton<AnswerPanel>();
+            s.AddTransient<IPanelContent>(sp => sp.GetRequiredService<AnswerPanel>());
+            s.AddSingleton<IPanelHost>(sp => new PanelHost(sp.GetServices<IPanelContent>, sp.GetRequiredService<IStealthBinder>(), sp.GetRequiredService<ILogSink>()));
+        }),
     ];
 
     /// <summary>
@@ -72,6 +88,9 @@ public partial class DesktopApp : Application
         {
             license.StartHeartbeat(immediate: false);
             log.Write("[App] 授权有效");
+            var panels = _services.GetRequiredService<IPanelHost>();
+            panels.Show(PanelRole.Toolbar);
+            panels.Show(PanelRole.Answer);
             return;
         }
 
@@ -108,6 +127,7 @@ public partial class DesktopApp : Application
         _shuttingDown = true;
         _updates?.Dispose();
         _services?.Dispose();
+        _theme?.Dispose();
         _shutDown = true;
         base.OnExit(e);
     }

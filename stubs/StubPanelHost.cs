@@ -1,5 +1,5 @@
 // Stand-in for the panel windows (WPF windows cannot open here): records each step it is asked
-// to take, in order, and does nothing else.
+// to take, in order, and which panels it would show, and does nothing else.
 using DradaVo.Core.Contracts;
 
 namespace DradaVo.Stubs;
@@ -7,6 +7,20 @@ namespace DradaVo.Stubs;
 public sealed class StubPanelHost : IPanelHost
 {
     public List<string> Steps { get; } = [];
+
+    public HashSet<PanelRole> Shown { get; } = [];
+
+    public void Show(PanelRole role)
+    {
+        Shown.Add(role);
+        Steps.Add("Show " + role);
+    }
+
+    public void Hide(PanelRole role)
+    {
+        Shown.Remove(role);
+        Steps.Add("Hide " + role);
+    }
 
     public void PrepareForFileDialog() => Steps.Add(nameof(PrepareForFileDialog));
 

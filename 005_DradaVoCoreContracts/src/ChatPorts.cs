@@ -83,17 +83,6 @@ public interface IFilePicker
     Task<PickedFile?> PickResumeAsync();
 }
 
-/// <summary>
-/// Shows and hides the panel windows.
-/// </summary>
-public interface IPanelHost
-{
-    /// <summary>Steps the panels out of the way of a file dialog.</summary>
-    void PrepareForFileDialog();
-
-    void RestoreAfterFileDialog();
-}
-
 public interface IPdfTextExtractor
 {
     /// <summary>Null when the PDF has no usable text layer.</summary>

@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+
+namespace DradaVo.Core.Contracts;
+
+/// <summary>
+/// The panels. History is the history drawer; Drawer is the same role under the name its page's
+/// view model uses.
+/// </summary>
+public enum PanelRole
+{
+    Login,
+    Settings,
+    History,
+    PreInterview,
+    Toolbar,
+    Answer,
+    Drawer = History,
+}
+
+/// <summary>
+/// What a panel window shows. The host calls OnAttached when it shows the panel and OnDetached when
+/// it hides it.
+/// </summary>
+public interface IPanelContent
+{
+    PanelRole Role { get; }
+
+    /// <summary>Null takes the role's default size.</summary>
+    PanelSize? PreferredSize { get; }
+
+    void OnAttached();
+
+    void OnDetached();
+}
+
+/// <summary>
+/// Shows and hides the panel windows, one per role.
+/// </summary>
+public interface IPanelHost
+{
+    void Show(PanelRole role);
+
+    void Hide(PanelRole role);
+
+    /// <summary>Steps the panels out of the way of a file dialog.</summary>
+    void PrepareForFileDialog();
+
+    void RestoreAfterFileDialog();
+}
+
+/// <summary>
+/// Whether a screen-sharing or remote-desktop program is running; Changed fires when that changes.
+/// </summary>
+public interface IThreatStatus
+{
+    bool IsThreatPresent { get; }
+
+    event Action? Changed;
+}
+
+public interface IThreatDetector
+{
+    /// <summary>The names of the screen-sharing or remote-desktop programs running now.</summary>
+    IReadOnlyList<string> ThreatNames { get; }
+}
