@@ -1,6 +1,7 @@
 using System.Windows;
 using DradaVo.App.Composition;
 using DradaVo.Core.Contracts;
+using DradaVo.Core.Orchestration;
 using DradaVo.Platform.Audio;
 using DradaVo.Platform.Dialogs;
 using DradaVo.Platform.Power;
@@ -73,28 +74,25 @@ public partial class DesktopApp : Application
     ];
 
     /// <summary>
-    /// 校验本地会话：有效就起心跳；被强制下线就退出；失效就回到未授权状态。没有有效授权时停在日志里那一行。
+    /// 校验本地会话：有效就起心跳；之后的面板、授权失效与强制下线都交给编排器（强退时它请 App 退出）。
+    /// 没有有效授权时亮登录页。
     /// </summary>
     private async void StartLicence(ILogSink log)
     {
         var license = _services!.GetRequiredService<ILicenseService>();
-        license.LicenseForceQuit += () =>
-        {
-            log.Write("[App] 授权被强制下线，退出");
-            Shutdown();
-        };
-        license.LicenseExpired += () => log.Write("[App] 授权已失效，回到未授权状态");
-        if (await license.ValidateSessionAsync())
+        var orchestrator = _services.GetRequiredService<Orchestrator>();
+        orchestrator.QuitRequested += Shutdown;
+        var licensed = await license.ValidateSessionAsync();
+        if (licensed)
         {
             license.StartHeartbeat(immediate: false);
             log.Write("[App] 授权有效");
-            var panels = _services.GetRequiredService<IPanelHost>();
-            panels.Show(PanelRole.Toolbar);
-            panels.Show(PanelRole.Answer);
-            return;
         }
-
-        log.Write("[App] 未授权：等待卡密登录。" + license.LastError);
+        else
+        {
+            log.Write("[App] 未授权：等待卡密登录。" + license.LastError);
+        }
+        orchestrator.Start(licensed);
     }
 
     private void StartUpdateChecks(ILogSink log)

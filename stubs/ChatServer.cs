@@ -19,8 +19,14 @@ public sealed class ChatServer : StubServer
     /// <summary>The status streamed requests get, as from an overloaded upstream; null streams.</summary>
     public int? StreamStatus { get; set; }
 
-    /// <summary>An upstream error sent as the first stream frame, before any text.</summary>
-    public string? StreamError { get; set; }
+    /// <summary>An upstream error sent as the first frame of the next stream, before any text.</summary>
+    public string? StreamError
+    {
+        get => _streamError;
+        set => _streamError = value;
+    }
+
+    private string? _streamError;
 
     public override HttpResponse Answer(HttpRequest request, string path)
     {
@@ -35,7 +41,7 @@ public sealed class ChatServer : StubServer
         if (StreamStatus is { } status) return (status, Lines(["upstream unavailable"]));
 
         var lines = new List<string>();
-        if (StreamError is { } error)
+        if (Interlocked.Exchange(ref _streamError, null) is { } error)
         {
             lines.Add("data: " + JsonSerializer.Serialize(Error(error)));
         }

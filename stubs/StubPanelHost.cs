@@ -22,6 +22,10 @@ public sealed class StubPanelHost : IPanelHost
         Steps.Add("Hide " + role);
     }
 
+    public void SetClickThrough(bool enabled) => Steps.Add("ClickThrough " + enabled);
+
+    public void UseSecondaryDisplay(bool secondary) => Steps.Add("Secondary " + secondary);
+
     public void PrepareForFileDialog() => Steps.Add(nameof(PrepareForFileDialog));
 
     public void RestoreAfterFileDialog() => Steps.Add(nameof(RestoreAfterFileDialog));

@@ -21,6 +21,14 @@ public static class Texts
     }
 
     /// <summary>
+    ///     The answer shown for a question the AI could not answer.
+    /// </summary>
+    public static string Failed(AppLang ui, string reason)
+    {
+        return (ui == AppLang.En ? "⚠ Answer failed: " : "⚠ 回答失败：") + reason;
+    }
+
+    /// <summary>
     ///     One queued question, numbered from 1.
     /// </summary>
     public static string QueuedLine(AppLang ui, int number, string question)

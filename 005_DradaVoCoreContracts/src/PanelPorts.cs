@@ -47,6 +47,12 @@ public interface IPanelHost
     void PrepareForFileDialog();
 
     void RestoreAfterFileDialog();
+
+    /// <summary>Lets clicks on the answer panel pass through to the window below.</summary>
+    void SetClickThrough(bool enabled);
+
+    /// <summary>Moves the toolbar and the answer panel to a secondary display, or back.</summary>
+    void UseSecondaryDisplay(bool secondary);
 }
 
 /// <summary>

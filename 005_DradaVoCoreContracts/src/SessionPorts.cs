@@ -87,8 +87,31 @@ public interface IQuestionCaptureOutcome
 }
 
 /// <summary>
-/// What the orchestrator is doing, and it notifies. Taken from IUiCommands.State.
+/// What the orchestrator is doing, and it notifies: Changed fires after every change, on the UI
+/// thread. Taken from IUiCommands.State.
 /// </summary>
 public interface IOrchestratorState
 {
+    OrchestratorState Current { get; }
+
+    ListeningState Listening { get; }
+
+    event Action? Changed;
+}
+
+/// <summary>
+/// What the pages ask of the orchestrator.
+/// </summary>
+public interface IUiCommands
+{
+    IOrchestratorState State { get; }
+
+    void DidLogin();
+
+    /// <summary>Settles the realtime session and quits the app.</summary>
+    void ForceQuit();
+
+    void DismissPanel(PanelRole role);
+
+    void FinishPreInterview();
 }

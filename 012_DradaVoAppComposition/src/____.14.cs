@@ -3,6 +3,7 @@ using DradaVo.Core.Asr;
 using DradaVo.Core.Chat;
 using DradaVo.Core.Contracts;
 using DradaVo.Core.License;
+using DradaVo.Core.Orchestration;
 using DradaVo.Core.Realtime;
 using DradaVo.Platform.Capture;
 using Microsoft.Extensions.DependencyInjection;
@@ -41,6 +42,7 @@ public static class 核心接线
         new("001", "PDF 简历", s => s.AddPdfResumeImport()),
         new("013", "实时转写与听题", s => s.AddRealtime(投递.给("AddRealtime"))),
         new("007", "本地识别", s => s.AddLocalAsr()),
+        new("003", "编排", s => s.AddOrchestration(投递.给("AddOrchestration"))),
         new("004", "图像再压缩", s => s.AddSingleton<IImageRecompressor>(sp =>
         {
             CaptureLog.Sink = sp.GetService<ILogSink>();

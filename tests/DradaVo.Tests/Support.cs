@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using DradaVo.Core.Contracts;
 
 namespace DradaVo.Tests;
@@ -113,5 +114,40 @@ internal static class Wav
         w.Write(rate * channels * 2); w.Write((short)(channels * 2)); w.Write((short)16);
         w.Write("data"u8); w.Write(data.Length); w.Write(data);
         return ms.ToArray();
+    }
+}
+
+/// <summary>
+/// A UI thread for a test: async continuations and posted actions run one at a time on the test's
+/// own thread, as on the app's dispatcher.
+/// </summary>
+internal sealed class UiThread : SynchronizationContext
+{
+    private readonly BlockingCollection<Action> _queue = new();
+
+    public void Post(Action action)
+    {
+        // Work posted after the test body ended has no UI thread left to run on.
+        try { _queue.Add(action); }
+        catch (InvalidOperationException) { }
+    }
+
+    public override void Post(SendOrPostCallback d, object? state) => Post(() => d(state));
+
+    public void Run(Func<Task> body)
+    {
+        var previous = Current;
+        SetSynchronizationContext(this);
+        try
+        {
+            var task = body();
+            task.ContinueWith(_ => _queue.CompleteAdding(), TaskScheduler.Default);
+            foreach (var action in _queue.GetConsumingEnumerable()) action();
+            task.GetAwaiter().GetResult();
+        }
+        finally
+        {
+            SetSynchronizationContext(previous);
+        }
     }
 }

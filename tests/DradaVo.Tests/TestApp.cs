@@ -11,7 +11,8 @@ namespace DradaVo.Tests;
 /// </summary>
 internal sealed class TestApp : IDisposable
 {
-    public TestApp(Action<IServiceCollection>? replace = null)
+    /// <param name="post">The UI poster; by default actions run where they are posted.</param>
+    public TestApp(Action<IServiceCollection>? replace = null, Action<Action>? post = null)
     {
         Scheduler = new ManualScheduler(Clock);
         Gateway = new GatewayServer(Clock);
@@ -19,7 +20,7 @@ internal sealed class TestApp : IDisposable
         Sockets = new RealtimeSockets(Sessions);
         Http = new StubTransport(LicenseServer, Gateway, Chat, Sessions, Whisper);
         var services = new ServiceCollection();
-        Ledger = 装配核心.装配(services, new 接线包(核心接线.轨道(new 投递记账(a => a()), Dir), TestStealth.Declaration(real: true), [], []));
+        Ledger = 装配核心.装配(services, new 接线包(核心接线.轨道(new 投递记账(post ?? (a => a())), Dir), TestStealth.Declaration(real: true), [], []));
         services.AddSingleton<IHttpTransport>(Http);
         services.AddSingleton<IClock>(Clock);
         services.AddSingleton<IScheduler>(Scheduler);

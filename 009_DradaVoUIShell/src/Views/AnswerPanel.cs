@@ -8,6 +8,7 @@ using DradaVo.UI.Shell.Pure;
 /// <summary>
 /// 答案面板：RichAnswerView 放在滚动区里。流式文本按 StreamRefreshThrottle 节流刷新、经 DisplayText 截顶；
 /// 被节流掉的最后一帧由定时器补上，最终一帧立即刷新。顶栏的「复制全部」按 AnswerCopy 取整段。
+/// 显示的是编排器状态里的 AnswerText：不在分析时就是最终一帧。
 /// </summary>
 public sealed class AnswerPanel : UserControl, IPanelContent
 {
@@ -17,8 +18,10 @@ public sealed class AnswerPanel : UserControl, IPanelContent
     private readonly DispatcherTimer _pending = new() { Interval = StreamRefreshThrottle.DefaultInterval };
     private string _latest = string.Empty;
 
-    public AnswerPanel()
+    public AnswerPanel(IUiCommands commands)
     {
+        var state = commands.State;
+        state.Changed += () => ShowText(state.Current.AnswerText, final: !state.Current.IsAnalyzing);
         var dock = new DockPanel { Margin = new Thickness(12) };
         DockPanel.SetDock(_copyAll, Dock.Top);
         dock.Children.Add(_copyAll);
