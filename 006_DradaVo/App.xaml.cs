@@ -6,6 +6,7 @@ using DradaVo.Platform.Audio;
 using DradaVo.Platform.Dialogs;
 using DradaVo.Platform.Power;
 using DradaVo.Platform.Window;
+using DradaVo.UI.Pages;
 using DradaVo.UI.Shell.Pure;
 using DradaVo.UI.Shell.Theme;
 using DradaVo.UI.Shell.Views;
@@ -70,6 +71,11 @@ public partial class DesktopApp : Application
             s.AddSingleton<AnswerPanel>();
             s.AddTransient<IPanelContent>(sp => sp.GetRequiredService<AnswerPanel>());
             s.AddSingleton<IPanelHost>(sp => new PanelHost(sp.GetServices<IPanelContent>, sp.GetRequiredService<IStealthBinder>(), sp.GetRequiredService<ILogSink>()));
+        }),
+        new("002", "业务页面", s =>
+        {
+            s.AddBusinessPages();
+            s.AddSingleton<IRemoteSettingsGateway, RemoteSettingsGateway>();
         }),
     ];
 

@@ -10,7 +10,7 @@ public sealed class RealtimeSessionServer : SealedServer
 {
     private int _sessions;
 
-    public RealtimeSessionServer() : base("https://dradavo.example")
+    public RealtimeSessionServer() : base("https://dradavo.example/api/realtime-transcribe/")
     {
     }
 

@@ -106,9 +106,9 @@ public interface ILanguagePreferences
 {
     AppLang UiLanguage { get; set; }
 
-    AppLang ListenLanguage { get; }
+    AppLang ListenLanguage { get; set; }
 
-    AppLang ResponseLanguage { get; }
+    AppLang ResponseLanguage { get; set; }
 
     event Action<AppLang>? OnListenLanguageChanged;
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace DradaVo.Core.Contracts;
 
@@ -40,4 +41,30 @@ public interface IStealthWindow
 public interface IStealthManager
 {
     IReadOnlyList<IStealthWindow> Windows { get; }
+}
+
+/// <summary>
+/// What a capture of the screen shows where the panels are.
+/// </summary>
+public enum StealthVerdict
+{
+    /// <summary>The capture sees what lies behind the panels.</summary>
+    Hidden,
+
+    /// <summary>The capture sees the panels.</summary>
+    Leaked,
+
+    /// <summary>The capture sees a uniform box where the panels are.</summary>
+    BlackBoxed,
+
+    /// <summary>Could not be judged; never a pass.</summary>
+    Unknown,
+}
+
+/// <summary>
+/// Checks, by capturing the screen, that the panels stay out of screen capture.
+/// </summary>
+public interface IStealthVerifier
+{
+    Task<StealthVerdict> VerifyAsync();
 }

@@ -18,7 +18,7 @@ internal sealed class TestApp : IDisposable
         Gateway = new GatewayServer(Clock);
         Chat = new ChatServer(Gateway);
         Sockets = new RealtimeSockets(Sessions);
-        Http = new StubTransport(LicenseServer, Gateway, Chat, Sessions, Whisper);
+        Http = new StubTransport(LicenseServer, Gateway, Chat, Sessions, Settings, Whisper);
         var services = new ServiceCollection();
         Ledger = 装配核心.装配(services, new 接线包(核心接线.轨道(new 投递记账(post ?? (a => a())), Dir), TestStealth.Declaration(real: true), [], []));
         services.AddSingleton<IHttpTransport>(Http);
@@ -53,6 +53,8 @@ internal sealed class TestApp : IDisposable
     public RealtimeSockets Sockets { get; }
 
     public WhisperServer Whisper { get; } = new();
+
+    public SettingsServer Settings { get; } = new();
 
     public StubAudioDevice Audio { get; } = new();
 

@@ -25,14 +25,14 @@ public sealed class PreInterviewViewModel : PageViewModel
         UploadResumeCommand = new AsyncRelayCommand(
             UploadResumeAsyncInternal,
             onError: ex => Status = FailureText(ex),
-            canExecute: () => !_busy && !State.IsImportingResume);
+            canRun: () => !_busy && !State.IsImportingResume);
         StartCommand = new RelayCommand(() => _commands.FinishPreInterview());
         SkipCommand = new RelayCommand(() => _commands.FinishPreInterview());
         _stealthVerifier = stealthVerifier;
         VerifyStealthCommand = new AsyncRelayCommand(
             VerifyStealthAsyncInternal,
             onError: _ => Status = Tx.PreVerifyResult(StealthVerdict.Unknown),
-            canExecute: () => _stealthVerifier != null && !_verifying);
+            canRun: () => _stealthVerifier != null && !_verifying);
         _context.PropertyChanged += OnContextChanged;
     }
 
