@@ -3,9 +3,12 @@ using DradaVo.App.Composition;
 using DradaVo.Core.Contracts;
 using DradaVo.Core.Orchestration;
 using DradaVo.Platform.Audio;
+using DradaVo.Platform.Capture;
 using DradaVo.Platform.Dialogs;
+using DradaVo.Platform.Hotkeys;
 using DradaVo.Platform.Power;
 using DradaVo.Platform.Window;
+using DradaVo.SelfCheck;
 using DradaVo.UI.Pages;
 using DradaVo.UI.Shell.Pure;
 using DradaVo.UI.Shell.Theme;
@@ -31,6 +34,7 @@ public partial class DesktopApp : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        var dpi = DpiAwareness.Ensure();
         Dispatcher.ShutdownStarted += (_, _) => _shuttingDown = true;
         _theme = new ThemeManager(new SystemThemeSource());
         _theme.AttachTo(this);
@@ -40,10 +44,12 @@ public partial class DesktopApp : Application
         var post = new 投递记账(PostToUi);
         var services = new ServiceCollection();
         var tracks = 核心接线.轨道(post, 数据目录.路径).Concat(WpfTracks(post)).ToList();
-        var ledger = 装配核心.装配(services, new 接线包(tracks, WindowStealthBinder.Declaration([]), [], []));
+        var ledger = 装配核心.装配(services, new 接线包(tracks, WindowStealthBinder.Declaration(
+            [new 接缝派生项(typeof(IStealthVerifier), binder => new CaptureSelfCheck((IStealthBinder)binder))]), [], []));
         _services = services.BuildServiceProvider();
 
         var log = _services.GetRequiredService<ILogSink>();
+        log.Write("[App] DPI 感知：" + dpi);
         var checks = ledger.核对(_services.GetService!)
             .Concat(点名.点(typeof(ILogSink).Assembly, _services.GetService!, 契约豁免表.契约(), 契约豁免表.刻意不接的()));
         foreach (var red in 装配账本.只要红的(checks))
@@ -52,6 +58,7 @@ public partial class DesktopApp : Application
         }
 
         StartUpdateChecks(log);
+        _services.GetRequiredService<IHotkeyStatus>().Reapply();
         StartLicence(log);
     }
 
@@ -63,11 +70,17 @@ public partial class DesktopApp : Application
             s.AddSingleton<ISystemWakeNotifier, SystemWakeNotifier>();
             s.AddSingleton<IFilePicker, ResumeFilePicker>();
             s.AddAudio(post.给("AddAudio"));
+            s.AddSingleton<IHotkeyStatus>(sp => new HotkeyService(post.给("AddOrchestration"), sp.GetRequiredService<IPreferences>(), sp.GetRequiredService<Orchestrator>()));
         }),
         new("009", "面板外壳", s =>
         {
             s.AddSingleton<ToolbarViewModel>();
-            s.AddTransient<IPanelContent, ToolbarView>();
+            s.AddTransient<IPanelContent>(sp =>
+            {
+                var toolbar = new ToolbarView(sp.GetRequiredService<ToolbarViewModel>());
+                toolbar.AttachThreatDetector(sp.GetRequiredService<IThreatDetector>());
+                return toolbar;
+            });
             s.AddSingleton<AnswerPanel>();
             s.AddTransient<IPanelContent>(sp => sp.GetRequiredService<AnswerPanel>());
             s.AddSingleton<IPanelHost>(sp => new PanelHost(sp.GetServices<IPanelContent>, sp.GetRequiredService<IStealthBinder>(), sp.GetRequiredService<ILogSink>()));

@@ -19,9 +19,20 @@ public sealed class Orchestrator : IUiCommands, IOrchestratorState
     /// </summary>
     public const int TranscriptCap = 80_000;
 
+    /// <summary>
+    ///     Several screenshots are stacked into one image at most this wide and this tall.
+    /// </summary>
+    public const int StackMaxWidth = 1280;
+
+    public const int StackMaxHeight = 4096;
+
+    public const double StackQuality = 0.7;
+
     private readonly IQuestionListener _listener;
     private readonly IQuestionCaptureOutcome _outcome;
     private readonly IAIChat _chat;
+    private readonly IScreenCapture _screen;
+    private readonly IImageRecompressor _images;
     private readonly IInterviewSessionStore _session;
     private readonly IPanelHost _panels;
     private readonly ILanguagePreferences _lang;
@@ -30,13 +41,16 @@ public sealed class Orchestrator : IUiCommands, IOrchestratorState
     private readonly Action<Action> _post;
     private readonly Queue<string> _queue = new();
     private readonly HashSet<PanelRole> _open = new();
+    private readonly List<ReadOnlyMemory<byte>> _shots = new();
     private (string Question, int Index)? _inFlight;
     private int _nextIndex = 1;
 
     public Orchestrator(IQuestionListener listener, IQuestionCaptureOutcome outcome, IAIChat chat,
-        IInterviewSessionStore session, IPanelHost panels, ILanguagePreferences lang, ILicenseService license,
-        ISessionSettlement settlement, ILogSink log, Action<Action> post)
+        IScreenCapture screen, IImageRecompressor images, IInterviewSessionStore session, IPanelHost panels,
+        ILanguagePreferences lang, ILicenseService license, ISessionSettlement settlement, ILogSink log, Action<Action> post)
     {
+        _screen = screen;
+        _images = images;
         _listener = listener;
         _outcome = outcome;
         _chat = chat;
@@ -202,6 +216,56 @@ public sealed class Orchestrator : IUiCommands, IOrchestratorState
         if (Current.IsSessionPaused) _listener.ResumeRecognition();
         else _listener.PauseRecognitionKeepingStream();
         Set(Current with { IsSessionPaused = !Current.IsSessionPaused });
+    }
+
+    /// <summary>
+    ///     The analyze key: screenshots waiting are analysed; otherwise it captures a question.
+    /// </summary>
+    public Task AnalyzeAsync() => _shots.Count > 0 ? AnalyzeScreenshotsAsync() : CaptureQuestionAsync();
+
+    // ---- screenshots ----
+
+    /// <summary>
+    ///     Adds a screenshot of the screen to those waiting to be analysed.
+    /// </summary>
+    public void CaptureScreenshot()
+    {
+        if (_screen.CaptureJpeg() is not { } shot)
+        {
+            _log.Write("[Orchestrator] 截屏失败");
+            return;
+        }
+        _shots.Add(shot);
+        Set(Current with { PendingScreenshotCount = _shots.Count });
+    }
+
+    /// <summary>
+    ///     Sends the screenshots waiting, one image or several stacked into one, and shows the answer.
+    /// </summary>
+    private async Task AnalyzeScreenshotsAsync()
+    {
+        if (Current.IsScreenshotAnalyzing) return;
+        var shots = _shots.ToList();
+        _shots.Clear();
+        var image = shots[0];
+        if (shots.Count > 1 && !_images.TryComposeVertically(shots, StackMaxWidth, StackMaxHeight, StackQuality, out image, out var error))
+            _log.Write("[Orchestrator] 截图竖拼未完成：" + error);
+        if (image.IsEmpty) image = shots[0];
+        Set(Current with { IsScreenshotAnalyzing = true, PendingScreenshotCount = 0, ScreenshotAnswerText = "" });
+
+        string answer;
+        try
+        {
+            var result = await _chat.AnalyzeScreenshotAsync(image, null, Current.LiveSupplementNote,
+                partial => _post(() => { if (Current.IsScreenshotAnalyzing) Set(Current with { ScreenshotAnswerText = partial }); }));
+            answer = result.Answer;
+        }
+        catch (Exception ex)
+        {
+            _log.Write($"[Orchestrator] 截图分析失败：{ex.GetType().Name}");
+            answer = Texts.Failed(_lang.UiLanguage, ex.Message);
+        }
+        Set(Current with { IsScreenshotAnalyzing = false, ScreenshotAnswerText = answer });
     }
 
     private void MirrorListener()

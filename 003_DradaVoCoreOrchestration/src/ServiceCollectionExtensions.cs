@@ -17,6 +17,8 @@ public static class ServiceCollectionExtensions
             sp.GetRequiredService<IQuestionListener>(),
             sp.GetRequiredService<IQuestionCaptureOutcome>(),
             sp.GetRequiredService<IAIChat>(),
+            sp.GetRequiredService<IScreenCapture>(),
+            sp.GetRequiredService<IImageRecompressor>(),
             sp.GetRequiredService<IInterviewSessionStore>(),
             sp.GetRequiredService<IPanelHost>(),
             sp.GetRequiredService<ILanguagePreferences>(),

@@ -140,7 +140,7 @@ internal struct RECT
 /// <summary>
 /// P/Invoke 声明集中在这里，单一出处。
 /// </summary>
-internal static class Native
+internal static partial class Native
 {
     // ---------- 绑定层：热键 ----------
     public const int WM_HOTKEY = 0x0312;

@@ -97,6 +97,31 @@ public interface IPdfTextExtractor
 public interface IImageRecompressor
 {
     bool TryRecompress(ReadOnlyMemory<byte> image, int maxSide, double quality, out ReadOnlyMemory<byte> result, out string error);
+
+    /// <summary>Stacks up to four images top to bottom into one JPEG; on failure result holds the first.</summary>
+    bool TryComposeVertically(IReadOnlyList<ReadOnlyMemory<byte>> images, int maxWidth, int maxTotalHeight, double quality,
+                              out ReadOnlyMemory<byte> result, out string error);
+}
+
+/// <summary>
+/// A screenshot of the main display as JPEG; null when the screen cannot be captured.
+/// </summary>
+public interface IScreenCapture
+{
+    byte[]? CaptureJpeg();
+}
+
+/// <summary>
+/// The global hotkeys: Reapply registers the chords from the settings again; a chord that could
+/// not be registered has its reason. Changed fires after each registration.
+/// </summary>
+public interface IHotkeyStatus
+{
+    string? FailureOf(string chord);
+
+    void Reapply();
+
+    event Action? Changed;
 }
 
 /// <summary>

@@ -12,4 +12,13 @@ public static class HotkeyDefaults
 
     public const string ScreenshotKey = "com.dradavo.app.screenshotHotkey";
     public const string AnalyzeKey = "com.dradavo.app.analyzeHotkey";
+
+    /// <summary>
+    /// 热键宿主真正要注册的组合（按 HotkeyChordPolicy 判）：能用就用；为空或含保留修饰键回落默认；
+    /// 格式不对就保留当前已注册的那个（还没有就用默认）。
+    /// </summary>
+    public static string Choose(string? configured, string fallback, string? current)
+        => HotkeyChordPolicy.Judge(configured, fallback, out var resolved) == ChordOutcome.KeepCurrent
+            ? current ?? HotkeyChordPolicy.Normalize(fallback)
+            : resolved;
 }

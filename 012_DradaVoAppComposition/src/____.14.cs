@@ -36,6 +36,9 @@ public static class 核心接线
             s.AddSingleton(sp => new 语言偏好(sp.GetRequiredService<IPreferences>()));
             s.AddSingleton<ILanguagePreferences>(sp => sp.GetRequiredService<语言偏好>());
             s.AddSingleton<IUiLanguageObservable>(sp => sp.GetRequiredService<语言偏好>());
+            s.AddSingleton(sp => new 威胁检测(sp.GetRequiredService<IScheduler>()));
+            s.AddSingleton<IThreatDetector>(sp => sp.GetRequiredService<威胁检测>());
+            s.AddSingleton<IThreatStatus>(sp => sp.GetRequiredService<威胁检测>());
         }),
         new("008", "授权", s => s.AddLicense(投递.给("AddLicense"))),
         new("010", "对话", s => s.AddChat(投递.给("AddChat"))),
@@ -43,10 +46,14 @@ public static class 核心接线
         new("013", "实时转写与听题", s => s.AddRealtime(投递.给("AddRealtime"))),
         new("007", "本地识别", s => s.AddLocalAsr()),
         new("003", "编排", s => s.AddOrchestration(投递.给("AddOrchestration"))),
-        new("004", "图像再压缩", s => s.AddSingleton<IImageRecompressor>(sp =>
+        new("004", "截屏与图像再压缩", s =>
         {
-            CaptureLog.Sink = sp.GetService<ILogSink>();
-            return new ImageRecompressor();
-        })),
+            s.AddSingleton<IImageRecompressor>(sp =>
+            {
+                CaptureLog.Sink = sp.GetService<ILogSink>();
+                return new ImageRecompressor();
+            });
+            s.AddSingleton<IScreenCapture, ScreenCapture>();
+        }),
     ];
 }

@@ -30,6 +30,7 @@ internal sealed class TestApp : IDisposable
         services.AddSingleton<IWebSocketFactory>(Sockets);
         services.AddSingleton<ISystemAudioCapture>(Audio);
         services.AddSingleton(Whisper);
+        services.AddSingleton<IScreenCapture>(Screen);
         replace?.Invoke(services);
         Services = services.BuildServiceProvider();
     }
@@ -59,6 +60,8 @@ internal sealed class TestApp : IDisposable
     public StubAudioDevice Audio { get; } = new();
 
     public StubFilePicker Picker { get; } = new();
+
+    public StubScreen Screen { get; } = new();
 
     public StubPanelHost Panels { get; } = new();
 

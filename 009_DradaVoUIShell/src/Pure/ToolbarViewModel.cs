@@ -20,7 +20,8 @@ public sealed class ToolbarViewModel : Bindable
         _orchestrator = orchestrator;
         _lang = lang;
         ListenCommand = new RelayCommand(orchestrator.ToggleListening);
-        AnalyzeCommand = new RelayCommand(() => _ = orchestrator.CaptureQuestionAsync());
+        AnalyzeCommand = new RelayCommand(() => _ = orchestrator.AnalyzeAsync());
+        ScreenshotCommand = new RelayCommand(orchestrator.CaptureScreenshot);
         HistoryCommand = new RelayCommand(orchestrator.ShowHistory);
         ClickThroughCommand = new RelayCommand(orchestrator.ToggleClickThrough);
         SettingsCommand = new RelayCommand(orchestrator.ShowSettings);
@@ -39,6 +40,8 @@ public sealed class ToolbarViewModel : Bindable
 
     public ICommand AnalyzeCommand { get; }
 
+    public ICommand ScreenshotCommand { get; }
+
     public ICommand HistoryCommand { get; }
 
     public ICommand ClickThroughCommand { get; }
@@ -52,6 +55,10 @@ public sealed class ToolbarViewModel : Bindable
     public string AnalyzeLabel => Text(_orchestrator.Current.IsAnalyzing || _orchestrator.Current.IsScreenshotAnalyzing
         ? L10nKey.CompactAnalyzeBusy
         : L10nKey.CompactAnalyzeVerb);
+
+    /// <summary>「截图」，有待分析的截图时带上张数。</summary>
+    public string ScreenshotLabel => Text(L10nKey.CompactScreenshotChip)
+        + (_orchestrator.Current.PendingScreenshotCount > 0 ? " " + _orchestrator.Current.PendingScreenshotCount : string.Empty);
 
     public string HistoryLabel => Text(L10nKey.CompactHistoryButton);
 

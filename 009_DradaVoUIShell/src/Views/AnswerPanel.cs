@@ -8,7 +8,8 @@ using DradaVo.UI.Shell.Pure;
 /// <summary>
 /// 答案面板：RichAnswerView 放在滚动区里。流式文本按 StreamRefreshThrottle 节流刷新、经 DisplayText 截顶；
 /// 被节流掉的最后一帧由定时器补上，最终一帧立即刷新。顶栏的「复制全部」按 AnswerCopy 取整段。
-/// 显示的是编排器状态里的 AnswerText：不在分析时就是最终一帧。
+/// 显示的是编排器状态里最近变了的那一段：题目答案 AnswerText 或截图答案 ScreenshotAnswerText；
+/// 对应的分析结束时就是最终一帧。
 /// </summary>
 public sealed class AnswerPanel : UserControl, IPanelContent
 {
@@ -21,7 +22,14 @@ public sealed class AnswerPanel : UserControl, IPanelContent
     public AnswerPanel(IUiCommands commands)
     {
         var state = commands.State;
-        state.Changed += () => ShowText(state.Current.AnswerText, final: !state.Current.IsAnalyzing);
+        var shown = state.Current;
+        state.Changed += () =>
+        {
+            var now = state.Current;
+            if (now.ScreenshotAnswerText != shown.ScreenshotAnswerText) ShowText(now.ScreenshotAnswerText, final: !now.IsScreenshotAnalyzing);
+            else if (now.AnswerText != shown.AnswerText || now.IsAnalyzing != shown.IsAnalyzing) ShowText(now.AnswerText, final: !now.IsAnalyzing);
+            shown = now;
+        };
         var dock = new DockPanel { Margin = new Thickness(12) };
         DockPanel.SetDock(_copyAll, Dock.Top);
         dock.Children.Add(_copyAll);

@@ -7,6 +7,7 @@ namespace DradaVo.UI.Pages.ViewModels;
 /// 设置页的 VM：界面 / 监听 / AI 输出三种语言、AI Provider、截图与分析快捷键。
 /// BeginLoad 拉服务端上的 RemoteSettings；保存时语言与快捷键先落本地，再把 RemoteSettings 经
 /// UpdateAsync 发给服务端——服务端报错时语言仍已保存在本地，状态行照实说。
+/// 快捷键注册失败（被别的程序占着）的原因来自 IHotkeyStatus；防录屏一节列出 IThreatDetector 看到的软件。
 /// </summary>
 public sealed class SettingsViewModel : PageViewModel
 {
@@ -14,6 +15,8 @@ public sealed class SettingsViewModel : PageViewModel
     private readonly IUiCommands _commands;
     private readonly IPreferences _prefs;
     private readonly ILogSink? _log;
+    private readonly IHotkeyStatus? _hotkeys;
+    private readonly IThreatDetector? _threats;
     private AppLang _ui;
     private AppLang _listen;
     private AppLang _response;
@@ -29,9 +32,14 @@ public sealed class SettingsViewModel : PageViewModel
                              IUiCommands commands,
                              IPreferences prefs,
                              IUiLanguageObservable? uiLangEvents = null,
-                             ILogSink? log = null)
+                             ILogSink? log = null,
+                             IHotkeyStatus? hotkeys = null,
+                             IThreatDetector? threats = null)
         : base(lang, uiLangEvents)
     {
+        _hotkeys = hotkeys;
+        _threats = threats;
+        if (_hotkeys is not null) _hotkeys.Changed += RefreshHotkeyFeedback;
         _gateway = gateway ?? throw new ArgumentNullException(nameof(gateway));
         _commands = commands ?? throw new ArgumentNullException(nameof(commands));
         _prefs = prefs ?? throw new ArgumentNullException(nameof(prefs));
@@ -82,6 +90,9 @@ public sealed class SettingsViewModel : PageViewModel
         private set => Set(ref _hotkeyFeedback, value);
     }
 
+    /// <summary>检测到的录屏 / 共享 / 远程软件；没有时为空。</summary>
+    public string ThreatLine => _threats is { ThreatNames.Count: > 0 } t ? Tx.SetThreatDetected(t.ThreatNames) : string.Empty;
+
     /// <summary>载入 / 保存的状态行。</summary>
     public string Status
     {
@@ -112,6 +123,7 @@ public sealed class SettingsViewModel : PageViewModel
     internal async Task LoadAsync()
     {
         ReadLocalLanguages();
+        Raise(nameof(ThreatLine));
         try
         {
             var remote = await _gateway.FetchAsync().ConfigureAwait(true);
@@ -142,11 +154,12 @@ public sealed class SettingsViewModel : PageViewModel
         {
             case ChordOutcome.KeepCurrent:
                 problems.Add(Tx.SetHotkeyInputInvalid(name));
-                break;
+                return;
             case ChordOutcome.FallBackToDefault when HotkeyChordPolicy.Normalize(raw).Length > 0:
                 problems.Add(Tx.SetHotkeyBindingFailed(name, HotkeyChordPolicy.Normalize(raw), Tx.SetHotkeyApplied(resolved)));
-                break;
+                return;
         }
+        if (_hotkeys?.FailureOf(resolved) is { } reason) problems.Add(Tx.SetHotkeyBindingFailed(name, resolved, reason));
     }
 
     internal async Task SaveAsync()
@@ -160,6 +173,7 @@ public sealed class SettingsViewModel : PageViewModel
             Lang.ResponseLanguage = _response;
             _prefs.SetString(HotkeyDefaults.ScreenshotKey, ScreenshotHotkey);
             _prefs.SetString(HotkeyDefaults.AnalyzeKey, AnalyzeHotkey);
+            _hotkeys?.Reapply();
             RefreshHotkeyFeedback();
 
             string? serverError;
@@ -205,6 +219,13 @@ public sealed class SettingsViewModel : PageViewModel
     protected override void OnLanguageChanged()
     {
         Raise(nameof(SaveLabel));
+        Raise(nameof(ThreatLine));
         RefreshHotkeyFeedback();
+    }
+
+    public override void Dispose()
+    {
+        if (_hotkeys is not null) _hotkeys.Changed -= RefreshHotkeyFeedback;
+        base.Dispose();
     }
 }

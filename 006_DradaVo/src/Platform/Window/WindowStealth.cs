@@ -54,6 +54,56 @@ namespace DradaVo.Platform.Window
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool GetWindowDisplayAffinity(nint hWnd, out uint pdwAffinity);
 
+        /// <summary>窗口所在显示器的显示适配器名（DISPLAY_DEVICE.DeviceString）；查不到为空串。</summary>
+        private static string AdapterOf(nint hwnd)
+        {
+            var info = new MONITORINFOEX { cbSize = Marshal.SizeOf<MONITORINFOEX>() };
+            if (!GetMonitorInfo(MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST), ref info)) return string.Empty;
+            var device = new DISPLAY_DEVICE { cb = Marshal.SizeOf<DISPLAY_DEVICE>() };
+            for (uint i = 0; EnumDisplayDevices(null, i, ref device, 0); i++)
+            {
+                if (device.DeviceName == info.szDevice) return device.DeviceString;
+            }
+            return string.Empty;
+        }
+
+        private const uint MONITOR_DEFAULTTONEAREST = 2;
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct MONITORINFOEX
+        {
+            public int cbSize;
+            public int MonitorLeft, MonitorTop, MonitorRight, MonitorBottom;
+            public int WorkLeft, WorkTop, WorkRight, WorkBottom;
+            public uint dwFlags;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+            public string szDevice;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct DISPLAY_DEVICE
+        {
+            public int cb;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+            public string DeviceName;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            public string DeviceString;
+            public int StateFlags;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            public string DeviceID;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+            public string DeviceKey;
+        }
+
+        [DllImport("user32.dll")]
+        private static extern nint MonitorFromWindow(nint hwnd, uint flags);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern bool GetMonitorInfo(nint monitor, ref MONITORINFOEX info);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern bool EnumDisplayDevices(string? device, uint index, ref DISPLAY_DEVICE displayDevice, uint flags);
+
         private sealed class SealedWindow : IStealthWindow
         {
             private readonly Func<nint> _handle;
@@ -94,6 +144,10 @@ namespace DradaVo.Platform.Window
 
                 IsSealed = state == AffinityState.ExcludedFromCapture;
                 _log.Write($"[Stealth] {Tag}: {(IsSealed ? "已排除出截屏" : "未能排除出截屏")}");
+                // Diagnostic only: an indirect display adapter is named in the log, the seal is not changed.
+                var adapter = AdapterOf(hwnd);
+                if (IndirectDisplayHeuristic.LooksIndirect(adapter))
+                    _log.Write($"[Stealth] {Tag}: 所在显示器的适配器「{adapter}」像是间接显示 / 虚拟显示器（仅诊断，隐身是否退化以抓帧自检为准）");
                 return IsSealed;
             }
         }
