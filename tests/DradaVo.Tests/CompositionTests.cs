@@ -25,6 +25,20 @@ public sealed class CompositionTests
     }
 
     [Fact]
+    public void Every_contract_resolves_from_the_core_tracks_but_those_the_windows_app_adds()
+    {
+        using var app = new TestApp();
+        var post = new 投递记账(a => a());
+        核心接线.轨道(post, TempDir.Create()).ToList().ForEach(t => t.装(new ServiceCollection()));
+
+        var reds = 装配账本.只要红的(app.Ledger.核对(app.Services.GetService!)
+            .Concat(点名.点(typeof(IClock).Assembly, app.Services.GetService!, 契约豁免表.契约(), 契约豁免表.刻意不接的())));
+
+        Assert.Equal(["点名/IHotkeyStatus", "点名/IPanelContent", "点名/IStealthVerifier"], reds.Select(r => r.代号).Order());
+        Assert.Equal(["AddAudio"], post.漏了的());
+    }
+
+    [Fact]
     public void A_stealth_seam_that_resolves_to_its_fallback_is_red()
     {
         var services = new ServiceCollection();
