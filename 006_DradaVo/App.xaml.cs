@@ -93,7 +93,7 @@ public partial class DesktopApp : Application
     ];
 
     /// <summary>
-    /// 校验本地会话：有效就起心跳；之后的面板、授权失效与强制下线都交给编排器（强退时它请 App 退出）。
+    /// 校验本地会话，之后的面板、心跳、授权失效与强制下线都交给编排器（强退时它请 App 退出）。
     /// 没有有效授权时亮登录页。
     /// </summary>
     private async void StartLicence(ILogSink log)
@@ -102,15 +102,7 @@ public partial class DesktopApp : Application
         var orchestrator = _services.GetRequiredService<Orchestrator>();
         orchestrator.QuitRequested += Shutdown;
         var licensed = await license.ValidateSessionAsync();
-        if (licensed)
-        {
-            license.StartHeartbeat(immediate: false);
-            log.Write("[App] 授权有效");
-        }
-        else
-        {
-            log.Write("[App] 未授权：等待卡密登录。" + license.LastError);
-        }
+        log.Write(licensed ? "[App] 授权有效" : "[App] 未授权：等待卡密登录。" + license.LastError);
         orchestrator.Start(licensed);
     }
 

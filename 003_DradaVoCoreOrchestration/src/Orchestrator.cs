@@ -36,6 +36,7 @@ public sealed class Orchestrator : IUiCommands, IOrchestratorState
     private readonly IInterviewSessionStore _session;
     private readonly IPanelHost _panels;
     private readonly ILanguagePreferences _lang;
+    private readonly ILicenseService _license;
     private readonly ISessionSettlement _settlement;
     private readonly ILogSink _log;
     private readonly Action<Action> _post;
@@ -57,6 +58,7 @@ public sealed class Orchestrator : IUiCommands, IOrchestratorState
         _session = session;
         _panels = panels;
         _lang = lang;
+        _license = license;
         _settlement = settlement;
         _log = log;
         _post = post;
@@ -137,8 +139,12 @@ public sealed class Orchestrator : IUiCommands, IOrchestratorState
         _panels.UseSecondaryDisplay(secondary);
     }
 
+    /// <summary>
+    ///     Behind the licence the session is kept alive by the heartbeat.
+    /// </summary>
     private void ShowAfterLogin()
     {
+        _license.StartHeartbeat(immediate: false);
         if (Current.ShowPreInterview)
         {
             Open(PanelRole.PreInterview);

@@ -9,6 +9,9 @@ public sealed class ListenTests : IDisposable
 {
     private readonly TestApp _app = new();
 
+    /// <summary>The realtime channel is single-threaded like the app's UI thread; tests using it run on one.</summary>
+    private readonly UiThread _ui = new();
+
     public void Dispose() => _app.Dispose();
 
     private IRealtimeTranscribe Realtime => _app.Get<IRealtimeTranscribe>();
@@ -22,7 +25,7 @@ public sealed class ListenTests : IDisposable
     }
 
     [Fact]
-    public async Task A_captured_question_comes_back_as_the_transcript_of_the_speaker_audio()
+    public void A_captured_question_comes_back_as_the_transcript_of_the_speaker_audio() => _ui.Run(async () =>
     {
         await _app.BehindLicenceAsync();
         _app.Get<语言偏好>().ListenLanguage = AppLang.Zh;
@@ -42,7 +45,7 @@ public sealed class ListenTests : IDisposable
         Assert.Equal(question, listener.LastQuestion);
         Assert.Equal("Nothing captured", status);
         Assert.Equal(status, listener.StatusText);
-    }
+    });
 
     [Fact]
     public async Task In_auto_mode_a_silence_gap_commits_the_question_heard_by_the_local_model()
@@ -81,7 +84,7 @@ public sealed class ListenTests : IDisposable
     }
 
     [Fact]
-    public async Task A_turn_shorter_than_a_tenth_of_a_second_is_not_committed()
+    public void A_turn_shorter_than_a_tenth_of_a_second_is_not_committed() => _ui.Run(async () =>
     {
         var link = await ConnectedAsync();
         Realtime.StartTurn();
@@ -89,10 +92,10 @@ public sealed class ListenTests : IDisposable
 
         Assert.Null(await Realtime.FinishCurrentTurnAsync());
         Assert.DoesNotContain("input_audio_buffer.commit", link.Received);
-    }
+    });
 
     [Fact]
-    public async Task A_fatal_error_fails_the_channel_and_settles_the_seconds_used()
+    public void A_fatal_error_fails_the_channel_and_settles_the_seconds_used() => _ui.Run(async () =>
     {
         var link = await ConnectedAsync();
         Realtime.StartTurn();
@@ -101,13 +104,14 @@ public sealed class ListenTests : IDisposable
 
         _app.Sockets.SendError("session_expired", "Your session has expired");
 
-        await TestApp.Until(() => Realtime.State is RealtimeState.Failed);
-        Assert.Equal(("rt_session_1", 1), Assert.Single(_app.Sessions.Settled));
+        await TestApp.Until(() => _app.Sessions.Settled.Count == 1);
+        Assert.IsType<RealtimeState.Failed>(Realtime.State);
+        Assert.Equal(("rt_session_1", 1), _app.Sessions.Settled[0]);
         Assert.Contains("input_audio_buffer.commit", link.Received);
-    }
+    });
 
     [Fact]
-    public async Task Cancelling_a_turn_clears_the_server_buffer()
+    public void Cancelling_a_turn_clears_the_server_buffer() => _ui.Run(async () =>
     {
         var link = await ConnectedAsync();
         Realtime.StartTurn();
@@ -116,10 +120,10 @@ public sealed class ListenTests : IDisposable
         Realtime.CancelTurn();
 
         await TestApp.Until(() => link.Received.Contains("input_audio_buffer.clear"));
-    }
+    });
 
     [Fact]
-    public async Task Logging_out_settles_the_running_session()
+    public void Logging_out_settles_the_running_session() => _ui.Run(async () =>
     {
         await ConnectedAsync();
         Realtime.StartTurn();
@@ -129,7 +133,7 @@ public sealed class ListenTests : IDisposable
         _app.Get<ILicenseService>().Logout();
 
         Assert.Equal(("rt_session_1", 2), Assert.Single(_app.Sessions.Settled));
-    }
+    });
 
     [Fact]
     public async Task A_settlement_is_kept_until_the_server_accepts_it_and_retried_later()
