@@ -114,4 +114,7 @@ public interface IUiCommands
     void DismissPanel(PanelRole role);
 
     void FinishPreInterview();
+
+    /// <summary>Moves the toolbar and the answer panel to a secondary display, or back.</summary>
+    void SetUseSecondaryDisplay(bool secondary);
 }

@@ -90,6 +90,17 @@ public sealed class SettingsViewModel : PageViewModel
         private set => Set(ref _hotkeyFeedback, value);
     }
 
+    /// <summary>工具栏与答案窗放到副屏（远程软件只推主屏时用）。</summary>
+    public bool UseSecondaryDisplay
+    {
+        get => _commands.State.Current.UseSecondaryDisplay;
+        set
+        {
+            _commands.SetUseSecondaryDisplay(value);
+            Raise();
+        }
+    }
+
     /// <summary>检测到的录屏 / 共享 / 远程软件；没有时为空。</summary>
     public string ThreatLine => _threats is { ThreatNames.Count: > 0 } t ? Tx.SetThreatDetected(t.ThreatNames) : string.Empty;
 
