@@ -18,8 +18,6 @@ public sealed class 文件日志 : ILogSink
         _路径 = Path.Combine(日志目录, "dradavo.log");
     }
 
-    public string 路径 => _路径;
-
     public void Write(string line)
     {
         var 行 = DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + " " + line + Environment.NewLine;
