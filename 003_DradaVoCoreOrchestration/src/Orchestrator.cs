@@ -38,6 +38,7 @@ public sealed class Orchestrator : IUiCommands, IOrchestratorState
     private readonly ILanguagePreferences _lang;
     private readonly ILicenseService _license;
     private readonly ISessionSettlement _settlement;
+    private readonly ITranscribeSession _transcribe;
     private readonly ILogSink _log;
     private readonly Action<Action> _post;
     private readonly Queue<string> _queue = new();
@@ -48,7 +49,8 @@ public sealed class Orchestrator : IUiCommands, IOrchestratorState
 
     public Orchestrator(IQuestionListener listener, IQuestionCaptureOutcome outcome, IAIChat chat,
         IScreenCapture screen, IImageRecompressor images, IInterviewSessionStore session, IPanelHost panels,
-        ILanguagePreferences lang, ILicenseService license, ISessionSettlement settlement, ILogSink log, Action<Action> post)
+        ILanguagePreferences lang, ILicenseService license, ISessionSettlement settlement, ITranscribeSession transcribe, ILogSink log,
+        Action<Action> post)
     {
         _screen = screen;
         _images = images;
@@ -60,6 +62,7 @@ public sealed class Orchestrator : IUiCommands, IOrchestratorState
         _lang = lang;
         _license = license;
         _settlement = settlement;
+        _transcribe = transcribe;
         _log = log;
         _post = post;
         _listener.PropertyChanged += (_, _) => _post(MirrorListener);
@@ -140,11 +143,13 @@ public sealed class Orchestrator : IUiCommands, IOrchestratorState
     }
 
     /// <summary>
-    ///     Behind the licence the session is kept alive by the heartbeat.
+    ///     Behind the licence the session is kept alive by the heartbeat, and a realtime settlement the
+    ///     server refused before is sent again.
     /// </summary>
     private void ShowAfterLogin()
     {
         _license.StartHeartbeat(immediate: false);
+        _transcribe.SettlePendingIfNeeded();
         if (Current.ShowPreInterview)
         {
             Open(PanelRole.PreInterview);

@@ -24,6 +24,7 @@ public static class ServiceCollectionExtensions
             sp.GetRequiredService<ILanguagePreferences>(),
             sp.GetRequiredService<ILicenseService>(),
             sp.GetRequiredService<ISessionSettlement>(),
+            sp.GetRequiredService<ITranscribeSession>(),
             sp.GetRequiredService<ILogSink>(),
             post));
         services.AddSingleton<IUiCommands>(sp => sp.GetRequiredService<Orchestrator>());

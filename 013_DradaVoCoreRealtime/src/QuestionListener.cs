@@ -172,8 +172,12 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 			if (!string.IsNullOrWhiteSpace(finalText))
 				_currentUtterance = finalText!;
 		}
-		else if (!UseLocal && await _realtime.FinishCurrentTurnAsync() is { } realtimeText)
-			_currentUtterance = realtimeText;
+		else if (!UseLocal)
+		{
+			if (await _realtime.FinishCurrentTurnAsync() is { } realtimeText) _currentUtterance = realtimeText;
+			// The finished turn takes no more audio, so listening goes on in a new one.
+			_realtime.StartTurn();
+		}
 
 		FinalizeCurrentSessionSegment();
 		_whisperSamples.Clear();
@@ -382,17 +386,11 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 		}
 	}
 
-	// The realtime channel is this machine's recognizer: its live text, final text and failures come
-	// back into this state machine through the scheduler, like every other callback.
+	// The realtime channel's failures come back into this state machine through the scheduler, like
+	// every other callback. Its text answers a turn this listener finished, and is taken there.
 	private void OnRealtimeChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
 	{
-		var live = _realtime.LiveTranscript;
-		var final = _realtime.FinalTranscript;
-		if (e.PropertyName == nameof(IRealtimeTranscribe.LiveTranscript) && live.Length > 0)
-			_scheduler.After(TimeSpan.Zero, () => HandleRecognizerResult(live, false, null));
-		else if (e.PropertyName == nameof(IRealtimeTranscribe.FinalTranscript) && final.Length > 0)
-			_scheduler.After(TimeSpan.Zero, () => HandleRecognizerResult(final, true, null));
-		else if (e.PropertyName == nameof(IRealtimeTranscribe.State) && _realtime.State is RealtimeState.Failed failed)
+		if (e.PropertyName == nameof(IRealtimeTranscribe.State) && _realtime.State is RealtimeState.Failed failed)
 			_scheduler.After(TimeSpan.Zero, () => HandleRecognizerResult(null, false, failed.Reason));
 	}
 
@@ -426,6 +424,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 			_whisperSamples.AddRange(whisperMono);
 			WhisperTick(Level);
 		}
+		else if (AutoCommitEnabled && !IsCapturingQuestion && Level > QuestionListenerConstants.VoiceLevelThreshold) ArmSilenceTimer();
 	}
 
 	#region Stream lifecycle
@@ -542,6 +541,8 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 	public void ReloadSpeechLocaleIfNeeded()
 	{
 		if (!IsRunning && !_wantRunning) return;
+		// The open session transcribes the old language: it is settled, and the next one is opened for the new.
+		_realtime.Stop();
 		BeginRecognition(force: true);
 	}
 
@@ -671,8 +672,20 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 		_silenceTimer = _scheduler.After(QuestionListenerConstants.AutoCommitSilenceGap, () =>
 		{
 			_silenceTimer = null;
-			CommitQuestionAndListenNext();
+			if (UseLocal || IsCapturingQuestion) CommitQuestionAndListenNext();
+			else RunDetached(CommitRealtimeTurnAsync(), "realtime commit");
 		});
+	}
+
+	// The cloud channel transcribes a turn only once it is finished, so the turn is finished first.
+	private async Task CommitRealtimeTurnAsync()
+	{
+		if (await _realtime.FinishCurrentTurnAsync() is { } text) _currentUtterance = text;
+		if (!IsRunning || IsCapturingQuestion) return;
+		var serial = RecognitionSessionSerial;
+		CommitQuestionAndListenNext();
+		// A turn too short to ask is still over: listening goes on in a new one.
+		if (serial == RecognitionSessionSerial && !_paused) BeginRecognition(force: true);
 	}
 
 	private void CommitQuestionAndListenNext()

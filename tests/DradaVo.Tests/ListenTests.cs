@@ -48,6 +48,29 @@ public sealed class ListenTests : IDisposable
     });
 
     [Fact]
+    public void A_new_listening_language_settles_the_open_session_and_the_next_turn_uses_a_new_one() => _ui.Run(async () =>
+    {
+        await _app.BehindLicenceAsync();
+        var lang = _app.Get<语言偏好>();
+        lang.ListenLanguage = AppLang.Zh;
+        var listener = _app.Get<IQuestionListener>();
+        listener.Start(TimeSpan.Zero);
+        _app.Scheduler.RunDue();
+        await TestApp.Until(() => Realtime.State is RealtimeState.Ready);
+
+        lang.ListenLanguage = AppLang.En;
+        await TestApp.Until(() => Realtime.State is RealtimeState.Ready && _app.Sockets.Links.Count == 2);
+        listener.StartQuestionCapture();
+        _app.Audio.Play(Wav.Tone(1.5), endStream: false);
+        var question = await listener.FinishQuestionCaptureAsync();
+
+        Assert.StartsWith("heard 1500 milliseconds", question);
+        Assert.Contains("input_audio_buffer.commit", _app.Sockets.Links[1].Received);
+        Assert.Equal(("rt_session_1", 0), Assert.Single(_app.Sessions.Settled));
+        Assert.Equal(["zh", "en"], _app.Sessions.Received.Select(r => JsonMap.String(r, "language")).OfType<string>());
+    });
+
+    [Fact]
     public async Task In_auto_mode_a_silence_gap_commits_the_question_heard_by_the_local_model()
     {
         using var app = new TestApp(WhisperRig.Ports);
