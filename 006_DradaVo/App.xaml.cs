@@ -10,6 +10,7 @@ using DradaVo.Platform.Power;
 using DradaVo.Platform.Window;
 using DradaVo.SelfCheck;
 using DradaVo.UI.Pages;
+using DradaVo.UI.Pages.ViewModels;
 using DradaVo.UI.Shell.Pure;
 using DradaVo.UI.Shell.Theme;
 using DradaVo.UI.Shell.Views;
@@ -83,7 +84,8 @@ public partial class DesktopApp : Application
             });
             s.AddSingleton<AnswerPanel>();
             s.AddTransient<IPanelContent>(sp => sp.GetRequiredService<AnswerPanel>());
-            s.AddSingleton<IPanelHost>(sp => new PanelHost(sp.GetServices<IPanelContent>, sp.GetRequiredService<IStealthBinder>(), sp.GetRequiredService<ILogSink>()));
+            s.AddSingleton<IPanelHost>(sp => new PanelHost(sp.GetServices<IPanelContent>, sp.GetRequiredService<IStealthBinder>(), sp.GetRequiredService<ILogSink>(),
+                sp.GetRequiredService<IPreferences>().TryGetBool(SettingsViewModel.AnswerManualInputKey) ?? false));
         }),
         new("002", "业务页面", s =>
         {

@@ -26,6 +26,8 @@ public sealed class StubPanelHost : IPanelHost
 
     public void UseSecondaryDisplay(bool secondary) => Steps.Add("Secondary " + secondary);
 
+    public void SetAnswerManualInput(bool enabled) => Steps.Add("AnswerManualInput " + enabled);
+
     public void PrepareForFileDialog() => Steps.Add(nameof(PrepareForFileDialog));
 
     public void RestoreAfterFileDialog() => Steps.Add(nameof(RestoreAfterFileDialog));

@@ -44,10 +44,14 @@ public interface IInterviewContextStore : INotifyPropertyChanged
 
     void SetInterviewPremise(string value);
 
+    void SetCodingLanguage(string value);
+
     string PromptContextBlock(AppLang lang);
 
     /// <summary>Picks a file and imports it; the text says how it went.</summary>
     Task<string> ImportResumeAsync();
+
+    void ClearResume();
 }
 
 /// <summary>

@@ -53,6 +53,9 @@ public interface IPanelHost
 
     /// <summary>Moves the toolbar and the answer panel to a secondary display, or back.</summary>
     void UseSecondaryDisplay(bool secondary);
+
+    /// <summary>Gives the answer panel a question box and lets its window take the keyboard, or takes them away.</summary>
+    void SetAnswerManualInput(bool enabled);
 }
 
 /// <summary>

@@ -117,4 +117,7 @@ public interface IUiCommands
 
     /// <summary>Moves the toolbar and the answer panel to a secondary display, or back.</summary>
     void SetUseSecondaryDisplay(bool secondary);
+
+    /// <summary>Asks a typed question, as a heard one is asked; an empty one asks nothing.</summary>
+    void Ask(string question);
 }

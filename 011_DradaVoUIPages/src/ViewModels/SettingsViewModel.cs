@@ -4,19 +4,24 @@ using DradaVo.Core.Contracts;
 namespace DradaVo.UI.Pages.ViewModels;
 
 /// <summary>
-/// 设置页的 VM：界面 / 监听 / AI 输出三种语言、AI Provider、截图与分析快捷键。
+/// 设置页的 VM：界面 / 监听 / AI 输出三种语言、面试准备（经 IInterviewContextStore，改了即存）、AI Provider、截图与分析快捷键。
 /// BeginLoad 拉服务端上的 RemoteSettings；保存时语言与快捷键先落本地，再把 RemoteSettings 经
 /// UpdateAsync 发给服务端——服务端报错时语言仍已保存在本地，状态行照实说。
-/// 快捷键注册失败（被别的程序占着）的原因来自 IHotkeyStatus；防录屏一节列出 IThreatDetector 看到的软件。
+/// 快捷键注册失败（被别的程序占着）的原因来自 IHotkeyStatus；防录屏一节列出 IThreatDetector 看到的软件，
+/// 答案窗手动输入的开关存偏好并交给 IPanelHost。
 /// </summary>
 public sealed class SettingsViewModel : PageViewModel
 {
+    public const string AnswerManualInputKey = "com.dradavo.app.answerManualInput";
+
     private readonly IRemoteSettingsGateway _gateway;
     private readonly IUiCommands _commands;
     private readonly IPreferences _prefs;
     private readonly ILogSink? _log;
     private readonly IHotkeyStatus? _hotkeys;
     private readonly IThreatDetector? _threats;
+    private readonly IInterviewContextStore _context;
+    private readonly IPanelHost? _panels;
     private AppLang _ui;
     private AppLang _listen;
     private AppLang _response;
@@ -31,12 +36,17 @@ public sealed class SettingsViewModel : PageViewModel
                              IRemoteSettingsGateway gateway,
                              IUiCommands commands,
                              IPreferences prefs,
+                             IInterviewContextStore context,
                              IUiLanguageObservable? uiLangEvents = null,
                              ILogSink? log = null,
                              IHotkeyStatus? hotkeys = null,
-                             IThreatDetector? threats = null)
+                             IThreatDetector? threats = null,
+                             IPanelHost? panels = null)
         : base(lang, uiLangEvents)
     {
+        _context = context ?? throw new ArgumentNullException(nameof(context));
+        _context.PropertyChanged += OnContextChanged;
+        _panels = panels;
         _hotkeys = hotkeys;
         _threats = threats;
         if (_hotkeys is not null) _hotkeys.Changed += RefreshHotkeyFeedback;
@@ -46,20 +56,53 @@ public sealed class SettingsViewModel : PageViewModel
         _log = log;
         _screenshotHotkey = prefs.TryGetString(HotkeyDefaults.ScreenshotKey) ?? HotkeyDefaults.Screenshot;
         _analyzeHotkey = prefs.TryGetString(HotkeyDefaults.AnalyzeKey) ?? HotkeyDefaults.Analyze;
-        UiLanguageOptions = LanguageGroup("GiSetUi", () => _ui, v => _ui = v);
-        ListenLanguageOptions = LanguageGroup("GiSetListen", () => _listen, v => _listen = v);
-        ResponseLanguageOptions = LanguageGroup("GiSetResponse", () => _response, v => _response = v);
+        BuildLanguageGroups();
         ReadLocalLanguages();
+        CodingLanguageOptions = new InlineOptionGroup<string>("GiSetCoding", InterviewConstants.CodingOptions.Select(o => (o, o)),
+            () => _context.State.CodingLanguage, _context.SetCodingLanguage);
 
+        UploadResumeCommand = new AsyncRelayCommand(async () => Status = await _context.ImportResumeAsync().ConfigureAwait(true),
+            onError: ex => Status = ex.Message, canRun: () => !_context.State.IsImportingResume);
+        ClearResumeCommand = new RelayCommand(() =>
+        {
+            _context.ClearResume();
+            Status = Tx.SetResumeCleared;
+        });
         SaveCommand = new AsyncRelayCommand(SaveAsync, onError: ex => Status = ex.Message, canRun: () => !_busy);
         CloseCommand = new RelayCommand(() => _commands.DismissPanel(PanelRole.Settings));
     }
 
-    public InlineOptionGroup<AppLang> UiLanguageOptions { get; }
+    public InlineOptionGroup<AppLang> UiLanguageOptions { get; private set; }
 
-    public InlineOptionGroup<AppLang> ListenLanguageOptions { get; }
+    public InlineOptionGroup<AppLang> ListenLanguageOptions { get; private set; }
 
-    public InlineOptionGroup<AppLang> ResponseLanguageOptions { get; }
+    public InlineOptionGroup<AppLang> ResponseLanguageOptions { get; private set; }
+
+    public string TargetCompany
+    {
+        get => _context.State.TargetCompany;
+        set => _context.SetTargetCompany(value ?? string.Empty);
+    }
+
+    public string InterviewPremise
+    {
+        get => _context.State.InterviewPremise;
+        set => _context.SetInterviewPremise(value ?? string.Empty);
+    }
+
+    /// <summary>代码语言，按 InterviewConstants.CodingOptions 的次序。</summary>
+    public InlineOptionGroup<string> CodingLanguageOptions { get; }
+
+    public string ResumeLine => _context.State switch
+    {
+        { IsImportingResume: true } => Tx.SetResumeExtracting,
+        { HasResume: true } s => Tx.SetResumeImported(s.ResumeFileName),
+        _ => Tx.SetResumeNone,
+    };
+
+    public ICommand UploadResumeCommand { get; }
+
+    public ICommand ClearResumeCommand { get; }
 
     public string AiProvider
     {
@@ -97,6 +140,18 @@ public sealed class SettingsViewModel : PageViewModel
         set
         {
             _commands.SetUseSecondaryDisplay(value);
+            Raise();
+        }
+    }
+
+    /// <summary>答案窗底部的提问框（实验）。</summary>
+    public bool AnswerManualInput
+    {
+        get => _prefs.TryGetBool(AnswerManualInputKey) ?? false;
+        set
+        {
+            _prefs.SetBool(AnswerManualInputKey, value);
+            _panels?.SetAnswerManualInput(value);
             Raise();
         }
     }
@@ -214,6 +269,26 @@ public sealed class SettingsViewModel : PageViewModel
         ResponseLanguageOptions.Refresh();
     }
 
+    /// <summary>选项的文字随界面语言：语言一变就按新的 Tx 重建三组。</summary>
+    private void BuildLanguageGroups()
+    {
+        UiLanguageOptions = LanguageGroup("GiSetUi", () => _ui, v => _ui = v);
+        ListenLanguageOptions = LanguageGroup("GiSetListen", () => _listen, v => _listen = v);
+        ResponseLanguageOptions = LanguageGroup("GiSetResponse", () => _response, v => _response = v);
+        Raise(nameof(UiLanguageOptions));
+        Raise(nameof(ListenLanguageOptions));
+        Raise(nameof(ResponseLanguageOptions));
+    }
+
+    private void OnContextChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        Raise(nameof(TargetCompany));
+        Raise(nameof(InterviewPremise));
+        Raise(nameof(ResumeLine));
+        CodingLanguageOptions.Refresh();
+        ((AsyncRelayCommand)UploadResumeCommand).RaiseCanExecuteChanged();
+    }
+
     private InlineOptionGroup<AppLang> LanguageGroup(string name, Func<AppLang> read, Action<AppLang> write)
     {
         InlineOptionGroup<AppLang>? group = null;
@@ -229,6 +304,8 @@ public sealed class SettingsViewModel : PageViewModel
 
     protected override void OnLanguageChanged()
     {
+        BuildLanguageGroups();
+        Raise(nameof(ResumeLine));
         Raise(nameof(SaveLabel));
         Raise(nameof(ThreatLine));
         RefreshHotkeyFeedback();
@@ -237,6 +314,7 @@ public sealed class SettingsViewModel : PageViewModel
     public override void Dispose()
     {
         if (_hotkeys is not null) _hotkeys.Changed -= RefreshHotkeyFeedback;
+        _context.PropertyChanged -= OnContextChanged;
         base.Dispose();
     }
 }
