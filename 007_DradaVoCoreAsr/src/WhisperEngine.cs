@@ -375,6 +375,7 @@ namespace DradaVo.Core.Asr
         private async Task ProbeOnceAsync(DateTimeOffset deadline)
         {
             bool answered;
+            var probed = _process;
             string url = $"http://{WhisperConstants.ServerHost}:{_port}/";
             try
             {
@@ -403,8 +404,9 @@ namespace DradaVo.Core.Asr
                 // about 12 if each one times out.
                 if (_clock.UtcNow < deadline)
                 {
-                    // This timer is not stored, so only the state check above ends the chain.
-                    _scheduler.After(WhisperConstants.HealthProbeInterval, () => WaitUntilHealthy(deadline));
+                    // This timer is not stored: the state check above ends the chain, and so does a
+                    // process started since, which probes on its own chain with its own deadline.
+                    _scheduler.After(WhisperConstants.HealthProbeInterval, () => { if (ReferenceEquals(_process, probed)) WaitUntilHealthy(deadline); });
                     return;
                 }
 

@@ -8,8 +8,9 @@ namespace DradaVo.App.Composition;
 /// ★ 帧解析：一条消息可能跨多帧（`EndOfMessage == false`），这里攒完才推给上层。
 public sealed class WebSocket连接 : IWebSocketLink, IAsyncDisposable
 {
-    private readonly ClientWebSocket _ws = new();
+    private ClientWebSocket _ws = new();
     private readonly Uri _url;
+    private readonly IReadOnlyDictionary<string, string> _headers;
     private readonly SemaphoreSlim _连接锁 = new(1, 1);
     private Task? _连接中;
 
@@ -17,6 +18,7 @@ public sealed class WebSocket连接 : IWebSocketLink, IAsyncDisposable
     {
         _url = url ?? throw new ArgumentNullException(nameof(url));
         if (headers == null) throw new ArgumentNullException(nameof(headers));
+        _headers = headers;
         foreach (var kv in headers) _ws.Options.SetRequestHeader(kv.Key, kv.Value);
     }
 
@@ -32,7 +34,15 @@ public sealed class WebSocket连接 : IWebSocketLink, IAsyncDisposable
             _连接中 ??= _ws.ConnectAsync(_url, ct);
             await _连接中.ConfigureAwait(false);
         }
-        catch (Exception ex) { _连接中 = null; throw 转(ex, ct); }
+        catch (Exception ex)
+        {
+            // A ClientWebSocket connects only once: the next attempt gets a fresh one with the same headers.
+            _连接中 = null;
+            _ws.Dispose();
+            _ws = new ClientWebSocket();
+            foreach (var kv in _headers) _ws.Options.SetRequestHeader(kv.Key, kv.Value);
+            throw 转(ex, ct);
+        }
         finally { _连接锁.Release(); }
     }
 

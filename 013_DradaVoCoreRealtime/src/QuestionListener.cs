@@ -179,6 +179,8 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 			_realtime.StartTurn();
 		}
 
+		// A segment rolled during this capture and still being transcribed belongs to this question.
+		await Task.WhenAny(_whisperSegment);
 		FinalizeCurrentSessionSegment();
 		_whisperSamples.Clear();
 		_whisperGen++;
@@ -216,6 +218,9 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 	/// </summary>
 	public void StartQuestionCapture()
 	{
+		// Speech heard before the press is part of this capture, so a pending auto-commit must not take it.
+		_silenceTimer?.Dispose();
+		_silenceTimer = null;
 		IsCapturingQuestion = true;
 		_captureSegments.Clear();
 
@@ -729,6 +734,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 	#region Local Whisper path
 
 	private readonly List<float> _whisperSamples = new();
+	private Task _whisperSegment = Task.CompletedTask;
 	private bool _whisperBusy;
 	private int _whisperGen;
 
@@ -790,7 +796,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 	private void WhisperPartialTick()
 	{
 		// _whisperBusy allows only one partial transcription at a time. It is cleared when that
-		// transcription completes, or by pause and stop.
+		// transcription completes or throws, or by pause and stop.
 		if (!UseLocal || !IsRunning || _whisperBusy) return;
 		// At least 12000 samples (0.75 s) are needed before a partial is attempted.
 		if (_whisperSamples.Count <= QuestionListenerConstants.WhisperMinPartialSamples) return;
@@ -807,8 +813,9 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 
 	private async Task WhisperPartialAsync(float[] snap, int gen)
 	{
-		var text = await _local.TranscribeAsync(snap);
-		_whisperBusy = false;
+		string? text;
+		try { text = await _local.TranscribeAsync(snap); }
+		finally { _whisperBusy = false; }
 		// A changed generation means the buffer was cleared or consumed while transcribing, so
 		// this text is stale.
 		if (gen != _whisperGen) return;
@@ -846,7 +853,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 		// Chunks of 0.5 s or less are dropped without transcription. WhisperCommit uses the 0.75 s
 		// partial threshold instead.
 		if (chunk.Length <= QuestionListenerConstants.WhisperMinCommitSamples) return;
-		RunDetached(WhisperFinalizeAsync(chunk), "whisper finalize");
+		RunDetached(_whisperSegment = WhisperFinalizeAsync(chunk), "whisper finalize");
 	}
 
 	private async Task WhisperFinalizeAsync(float[] snap)

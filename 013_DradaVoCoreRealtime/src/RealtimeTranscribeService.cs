@@ -196,7 +196,8 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
         _credential = null;
         _billedSeconds = 0;
 
-        using var done = new ManualResetEventSlim(false);
+        // Not disposed: the settlement callback may still come after the wait has given up.
+        var done = new ManualResetEventSlim(false);
         _session.EndSession(credential.SessionId, billedSeconds, () => done.Set());
         done.Wait(timeout);
     }
@@ -853,10 +854,11 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
                 catch (Exception ex)
                 {
                     _log.Write($"[RealtimeTranscribe] send failed: {ex.Message}");
+                    // A failure on a link that is no longer current neither fails the live
+                    // connection nor drops its frames.
+                    if (!ReferenceEquals(_socket, frame.Link)) { continue; }
                     _sendQueue.Clear();
-                    // A failure on a link that is no longer current does not fail the live
-                    // connection.
-                    if (ReferenceEquals(_socket, frame.Link)) { Fail("realtime send failed"); }
+                    Fail("realtime send failed");
                     return;
                 }
             }

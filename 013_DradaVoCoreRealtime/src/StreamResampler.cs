@@ -73,8 +73,10 @@ internal sealed class StreamResampler
             _initialized = true;
         }
 
-        // int64 intermediate: src.Length * dstRate may exceed int.MaxValue
-        var outputCount = (int)((long)src.Length * _dstRate / _srcRate);
+        // int64 intermediate: positions may exceed int.MaxValue. The count is the number of
+        // output-grid points from this chunk's start to its end, so none falls between chunks.
+        var outputCount = (int)(((_inputFrames + src.Length) * _phaseCount + _sourceStep - 1) / _sourceStep
+            - (_inputFrames * _phaseCount + _sourceStep - 1) / _sourceStep);
         var output = new float[outputCount];
         // Positions are in units of 1/_phaseCount source sample. The value is the first
         // output-grid point at or after this chunk's start. Example at 48000 -> 16000 with 481

@@ -2,6 +2,7 @@ using DradaVo.App.Composition;
 using DradaVo.Core.Contracts;
 using DradaVo.Core.Realtime;
 using DradaVo.Stubs;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DradaVo.Tests;
 
@@ -90,6 +91,57 @@ public sealed class ListenTests : IDisposable
 
         await TestApp.Until(() => heard != null);
         Assert.StartsWith("heard 2000 milliseconds of sound at", heard);
+    }
+
+    /// <summary>Listening through the local model, as In_auto_mode_… above sets it up.</summary>
+    private static IQuestionListener LocalListener(TestApp app)
+    {
+        app.Get<语言偏好>().ListenLanguage = AppLang.En;
+        app.Get<ILocalTranscriber>().EnsureStarted();
+        app.Scheduler.RunDue();
+        var listener = app.Get<IQuestionListener>();
+        listener.Start(TimeSpan.Zero);
+        app.Scheduler.RunDue();
+        return listener;
+    }
+
+    [Fact]
+    public async Task Pressing_capture_within_the_silence_gap_keeps_what_was_heard_in_the_capture()
+    {
+        using var app = new TestApp(WhisperRig.Ports);
+        var listener = LocalListener(app);
+        listener.AutoCommitEnabled = true;
+        string? queued = null;
+        listener.OnUtteranceReady += q => queued = q;
+
+        app.Audio.Play(Wav.Tone(1.5), endStream: false);
+        listener.StartQuestionCapture();
+        app.Scheduler.Advance(QuestionListenerConstants.AutoCommitSilenceGap);
+        var question = await listener.FinishQuestionCaptureAsync();
+
+        Assert.Null(queued);
+        Assert.StartsWith("heard 1500 milliseconds", question);
+    }
+
+    [Fact]
+    public async Task A_long_capture_finished_while_its_rolled_segment_is_transcribed_still_holds_that_segment()
+    {
+        HeldTransport? held = null;
+        using var app = new TestApp(s =>
+        {
+            WhisperRig.Ports(s);
+            var stub = (IHttpTransport)s.Last(d => d.ServiceType == typeof(IHttpTransport)).ImplementationInstance!;
+            s.AddSingleton<IHttpTransport>(held = new HeldTransport(stub, "/inference"));
+        });
+        var listener = LocalListener(app);
+
+        listener.StartQuestionCapture();
+        // The first 40 s roll into a segment; its transcription is still out when Finish is pressed.
+        app.Audio.Play(Wav.Tone(41, rate: 16000, channels: 1), endStream: false);
+        var finishing = listener.FinishQuestionCaptureAsync();
+        held!.Release();
+
+        Assert.StartsWith("heard 40020 milliseconds", await finishing);
     }
 
     [Fact]
@@ -198,6 +250,7 @@ public sealed class ResamplerTests
     [Theory]
     [InlineData(48000, 24000, 480)]
     [InlineData(44100, 16000, 441)]
+    [InlineData(48000, 16000, 1000)]
     public void Resampling_in_chunks_keeps_the_length_and_the_pitch_of_a_tone(int from, int to, int chunk)
     {
         var resampler = new StreamResampler(from, to);
@@ -214,4 +267,22 @@ public sealed class ResamplerTests
         Assert.InRange(crossings / 2.0, 990, 1010);
         Assert.InRange(output.Skip(100).Max(), 0.95f, 1.05f);
     }
+}
+
+/// <summary>Holds the first request to a path until the test lets it through.</summary>
+internal sealed class HeldTransport(IHttpTransport inner, string path) : IHttpTransport
+{
+    private readonly TaskCompletionSource _gate = new();
+    private int _held;
+
+    public void Release() => _gate.SetResult();
+
+    public async Task<HttpResponse> SendAsync(HttpRequest request, CancellationToken ct = default)
+    {
+        if (request.Url.EndsWith(path) && Interlocked.Exchange(ref _held, 1) == 0) await _gate.Task;
+        return await inner.SendAsync(request, ct);
+    }
+
+    public Task<(int Status, IAsyncEnumerable<string> Lines)> StreamAsync(HttpRequest request, CancellationToken ct = default)
+        => inner.StreamAsync(request, ct);
 }

@@ -129,4 +129,26 @@ public sealed class TransportTests : IDisposable
 
         Assert.Equal("echo:hello", Assert.IsType<WsMessage.Text>(message).Value);
     }
+
+    [Fact]
+    public async Task A_websocket_link_whose_first_connect_failed_connects_on_the_next_send()
+    {
+        var port = FreePort();
+        await using var link = new WebSocket工厂().Open(new Uri($"ws://127.0.0.1:{port}/"), new Dictionary<string, string>());
+        var refused = await Assert.ThrowsAsync<NetworkException>(() => link.SendAsync("early"));
+
+        using var late = new HttpListener();
+        late.Prefixes.Add($"http://127.0.0.1:{port}/");
+        late.Start();
+        var served = Task.Run(async () =>
+        {
+            var ws = (await (await late.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+            var buffer = new byte[64];
+            return Encoding.UTF8.GetString(buffer, 0, (await ws.ReceiveAsync(buffer, CancellationToken.None)).Count);
+        });
+        await link.SendAsync("again");
+
+        Assert.Equal(NetworkErrorKind.连不上, refused.Kind);
+        Assert.Equal("again", await served.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
 }

@@ -258,7 +258,8 @@ public static class CodeHighlighter
                 i++;
                 continue;
             }
-            if (c == '/' && i + 1 < count && chars[i + 1] == '/')
+            // Where '#' starts a comment, "//" is an operator (Python's integer division).
+            if (c == '/' && !hashComment && i + 1 < count && chars[i + 1] == '/')
             {
                 i = MarkToEol(chars, i, CodeTokenKind.Comment, kinds);
                 continue;

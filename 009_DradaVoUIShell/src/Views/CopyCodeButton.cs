@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using DradaVo.UI.Shell.Pure;
 using DradaVo.UI.Shell.Theme;
 
 /// <summary>
@@ -13,6 +14,7 @@ using DradaVo.UI.Shell.Theme;
 public sealed class CopyCodeButton : Button
 {
     private bool _copied;
+    private readonly MountedSubscription<ThemeManager> _themeSub;
 
     public static ThemeManager? Theme { get; set; }
 
@@ -22,19 +24,19 @@ public sealed class CopyCodeButton : Button
 
     public CopyCodeButton()
     {
-        if (Theme != null)
-        {
-            // Theme is read once here; a theme assigned after construction is not followed.
-            Theme.VariantChanged += _ => Apply();
-        }
+        // The theme is followed only while the button is in the tree, so a discarded one is not kept.
+        _themeSub = new MountedSubscription<ThemeManager>(() => Theme, t => t.VariantChanged += OnVariantChanged, t => t.VariantChanged -= OnVariantChanged);
 
         Content = Label;
         Padding = new Thickness(7, 3, 7, 3);
         Cursor = Cursors.Hand;
         Focusable = false;
         Click += OnClick;
-        Loaded += (_, _) => Apply();
+        Loaded += (_, _) => { _themeSub.OnLoaded(); Apply(); };
+        Unloaded += (_, _) => _themeSub.OnUnloaded();
     }
+
+    private void OnVariantChanged(ThemeVariant _) => Apply();
 
     private void Apply()
     {
