@@ -677,7 +677,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 		_silenceTimer = _scheduler.After(QuestionListenerConstants.AutoCommitSilenceGap, () =>
 		{
 			_silenceTimer = null;
-			if (UseLocal || IsCapturingQuestion) CommitQuestionAndListenNext();
+			if (UseLocal) CommitQuestionAndListenNext();
 			else RunDetached(CommitRealtimeTurnAsync(), "realtime commit");
 		});
 	}

@@ -75,16 +75,11 @@ public sealed class ListenTests : IDisposable
     public async Task In_auto_mode_a_silence_gap_commits_the_question_heard_by_the_local_model()
     {
         using var app = new TestApp(WhisperRig.Ports);
-        app.Get<语言偏好>().ListenLanguage = AppLang.En;
-        app.Get<ILocalTranscriber>().EnsureStarted();
-        app.Scheduler.RunDue();
-        var listener = app.Get<IQuestionListener>();
+        var listener = LocalListener(app);
         listener.AutoCommitEnabled = true;
         string? heard = null;
         listener.OnUtteranceReady += q => heard = q;
 
-        listener.Start(TimeSpan.Zero);
-        app.Scheduler.RunDue();
         app.Audio.Play(Wav.Tone(1.5, silenceSeconds: 0.5), endStream: false);
         Assert.Null(heard);
         app.Scheduler.Advance(QuestionListenerConstants.AutoCommitSilenceGap);
@@ -93,7 +88,7 @@ public sealed class ListenTests : IDisposable
         Assert.StartsWith("heard 2000 milliseconds of sound at", heard);
     }
 
-    /// <summary>Listening through the local model, as In_auto_mode_… above sets it up.</summary>
+    /// <summary>Listening through the local model: English, with the model ready.</summary>
     private static IQuestionListener LocalListener(TestApp app)
     {
         app.Get<语言偏好>().ListenLanguage = AppLang.En;
