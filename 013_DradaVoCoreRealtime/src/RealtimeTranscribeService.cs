@@ -854,11 +854,10 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
                 catch (Exception ex)
                 {
                     _log.Write($"[RealtimeTranscribe] send failed: {ex.Message}");
-                    // A failure on a link that is no longer current neither fails the live
-                    // connection nor drops its frames.
-                    if (!ReferenceEquals(_socket, frame.Link)) { continue; }
                     _sendQueue.Clear();
-                    Fail("realtime send failed");
+                    // A failure on a link that is no longer current does not fail the live
+                    // connection.
+                    if (ReferenceEquals(_socket, frame.Link)) { Fail("realtime send failed"); }
                     return;
                 }
             }
