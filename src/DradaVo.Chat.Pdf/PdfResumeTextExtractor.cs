@@ -52,7 +52,7 @@ public sealed class PdfResumeTextExtractor : IPdfTextExtractor
         {
             // A render failure means no page is recognized at all, and it is returned as empty
             // rather than thrown.
-            pages = await _rasterizer.RenderAsync(pdf, maxPages, 2d).ConfigureAwait(false);
+            pages = await _rasterizer.RenderAsync(pdf, maxPages, ChatConstants.PdfOcrScale).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
