@@ -31,7 +31,7 @@ public static class L10nText
     {
         if (!Table.TryGetValue(key, out var pair))
         {
-            throw new ArgumentOutOfRangeException(nameof(key), key, "L10nKey 缺文案：本表必须覆盖全部键（A-PG-10）");
+            throw new ArgumentOutOfRangeException(nameof(key), key, "L10nKey 缺文案：本表必须覆盖全部键");
         }
 
         return lang switch

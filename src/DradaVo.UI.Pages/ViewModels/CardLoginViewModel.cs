@@ -103,7 +103,7 @@ public sealed class CardLoginViewModel : PageViewModel
     public bool HasError => !string.IsNullOrWhiteSpace(_errorText);
 
     /// <summary>产品名字样</summary>
-    public string ProductName => "DradaVo";
+    public string ProductName => AppIdentity.DisplayName;
 
     /// <summary>本机机器码，来自注入的 IDeviceIdentityProvider。</summary>
     public string MachineCode => _device.DeviceId;

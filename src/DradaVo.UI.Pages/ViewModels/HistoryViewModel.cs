@@ -34,7 +34,7 @@ public sealed class HistoryViewModel : PageViewModel
         _session.LocalHistory
             .Select((t, i) => new HistoryRow(
                 // 序号 = 1 起的两位序号
-                ((i + 1).ToString("00", System.Globalization.CultureInfo.InvariantCulture)),
+                (i + 1).ToString("00", System.Globalization.CultureInfo.InvariantCulture),
                 "Q: " + t.Question,
                 t.Answer))
             .ToList();

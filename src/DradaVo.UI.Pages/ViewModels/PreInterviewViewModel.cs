@@ -143,8 +143,7 @@ public sealed class PreInterviewViewModel : PageViewModel
         _busy = true;
         try
         {
-            var message = await _context.ImportResumeAsync().ConfigureAwait(true);
-            Status = message;
+            Status = await _context.ImportResumeAsync().ConfigureAwait(true);
         }
         finally
         {
