@@ -598,7 +598,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 
 		// The local model is started for English whenever hardware allows. UseLocal also requires
 		// IsReady, so the realtime path is used until the model is ready.
-		if (_lang.ListenLanguage == AppLang.English && _local.IsSupportedHardware)
+		if (_lang.ListenLanguage == AppLang.En && _local.IsSupportedHardware)
 			_local.EnsureStarted();
 
 		if (UseLocal)
@@ -740,9 +740,9 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 
 	private string _currentUtterance = "";
 
-	private bool UseLocal => _local.IsReady && _lang.ListenLanguage == AppLang.English;
+	private bool UseLocal => _local.IsReady && _lang.ListenLanguage == AppLang.En;
 
-	private string Tr(string zh, string en) => _lang.UiLanguage == AppLang.English ? en : zh;
+	private string Tr(string zh, string en) => _lang.UiLanguage == AppLang.En ? en : zh;
 
 	private void WhisperTick(float level)
 	{

@@ -4,8 +4,7 @@ using System.Collections.Generic;
 namespace DradaVo.Core.Contracts;
 
 /// <summary>
-/// The panels. History is the history drawer; Drawer is the same role under the name its page's
-/// view model uses.
+/// The panels. History is the history drawer.
 /// </summary>
 public enum PanelRole
 {
@@ -15,7 +14,6 @@ public enum PanelRole
     PreInterview,
     Toolbar,
     Answer,
-    Drawer = History,
 }
 
 /// <summary>

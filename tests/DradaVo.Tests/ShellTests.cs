@@ -91,7 +91,7 @@ public sealed class ShellRulesTests
         Assert.Equal((680d, 24d), PanelGeometry.Origin(0, 0, 1920, 1080, toolbar.Size, toolbar.Anchor, toolbar.OffsetX, toolbar.OffsetY));
         Assert.Equal((936d, 270d), PanelGeometry.Origin(0, 0, 1920, 1080, answer.Size, answer.Anchor, answer.OffsetX, answer.OffsetY));
         Assert.Equal((2330d, 200d), PanelGeometry.Origin(1920, 0, 1280, 1000, PanelGeometry.LoginSize, PanelAnchor.CenterY, 0, 0));
-        Assert.Equal(PanelGeometry.HistorySize, PanelGeometry.DefaultFor(PanelRole.Drawer).Size);
+        Assert.Equal(PanelGeometry.HistorySize, PanelGeometry.DefaultFor(PanelRole.History).Size);
         Assert.Equal(new PanelSize(600, 800), PanelGeometry.NormalizeAnswerSize(600, 800));
         Assert.Equal(PanelGeometry.AnswerSize, PanelGeometry.NormalizeAnswerSize(1201, 500));
         Assert.Equal(PanelGeometry.AnswerSize, PanelGeometry.NormalizeAnswerSize(800, 279));

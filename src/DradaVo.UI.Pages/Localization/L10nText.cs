@@ -36,7 +36,7 @@ public static class L10nText
 
         return lang switch
         {
-            AppLang.ZhCN => pair.Zh,
+            AppLang.Zh => pair.Zh,
             _ => pair.En,
         };
     }

@@ -13,7 +13,7 @@ public sealed class PageStrings
 
     public AppLang Lang => _lang;
 
-    private string T(string zh, string en) => _lang == AppLang.ZhCN ? zh : en;
+    private string T(string zh, string en) => _lang == AppLang.Zh ? zh : en;
 
     private string K(L10nKey key) => L10nText.Of(key, _lang);
 

@@ -24,7 +24,7 @@ public sealed class HistoryViewModel : PageViewModel
         _session = session ?? throw new ArgumentNullException(nameof(session));
         _commands = commands ?? throw new ArgumentNullException(nameof(commands));
 
-        CloseCommand = new RelayCommand(() => _commands.DismissPanel(PanelRole.Drawer));
+        CloseCommand = new RelayCommand(() => _commands.DismissPanel(PanelRole.History));
         _session.PropertyChanged += OnSessionChanged;
     }
 

@@ -13,7 +13,7 @@ public sealed class LangSwitchViewModel : PageViewModel
         IUiLanguageObservable? uiLangEvents = null)
         : base(lang, uiLangEvents)
     {
-        SelectZhCommand = new RelayCommand(() => Select(AppLang.ZhCN));
+        SelectZhCommand = new RelayCommand(() => Select(AppLang.Zh));
         SelectEnCommand = new RelayCommand(() => Select(AppLang.En));
 
         var group = "GiLang" + Interlocked.Increment(ref _groupSeq).ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -21,7 +21,7 @@ public sealed class LangSwitchViewModel : PageViewModel
             group,
             new[]
             {
-                (Tx.LangSwitchZh, AppLang.ZhCN),
+                (Tx.LangSwitchZh, AppLang.Zh),
                 (Tx.LangSwitchEn, AppLang.En),
             },
             () => Lang.UiLanguage,
@@ -34,7 +34,7 @@ public sealed class LangSwitchViewModel : PageViewModel
 
     public InlineOptionGroup<AppLang> Options { get; }
 
-    public bool IsZhActive => Lang.UiLanguage == AppLang.ZhCN;
+    public bool IsZhActive => Lang.UiLanguage == AppLang.Zh;
 
     public bool IsEnActive => Lang.UiLanguage == AppLang.En;
 

@@ -153,7 +153,7 @@ public sealed class PreInterviewViewModel : PageViewModel
 
     private string FailureText(Exception ex)
     {
-        return Lang.UiLanguage == AppLang.ZhCN ? "导入失败：" + ex.Message : "Import failed: " + ex.Message;
+        return Lang.UiLanguage == AppLang.Zh ? "导入失败：" + ex.Message : "Import failed: " + ex.Message;
     }
 
     private void OnContextChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
