@@ -29,7 +29,7 @@ namespace DradaVo.Core.Asr
                 if (System.Text.Rune.IsLetter(rune)) { letters++; if (rune.Value < 0x250) { latin++; } }
             }
             // Example: 10 letters, 6 Latin gives 0.6, so the result is "".
-            if (letters > 0 && latin / (double)letters < 0.7) { return ""; }
+            if (letters > 0 && latin / (double)letters < WhisperConstants.MinLatinLetterRatio) { return ""; }
             return p;
         }
 
@@ -37,6 +37,6 @@ namespace DradaVo.Core.Asr
         /// Opener and closer need not pair, so "[abc)" also matches.
         /// </summary>
         private static readonly Regex JunkMarkers =
-            new Regex("[\\[(][^\\])]{0,30}[\\])]", RegexOptions.CultureInvariant);
+            new Regex(WhisperConstants.JunkMarkerPattern, RegexOptions.CultureInvariant);
     }
 }

@@ -37,7 +37,7 @@ namespace DradaVo.Core.Asr
                 // which hides the real cause.
                 if (hardware.IsSupported && store is 不可用的文件仓)
                 {
-                    log.Write("[Whisper] 硬件门槛说「支持」，但 IAsrFileStore 仍是 24 的缺省「不可用」实现 —— 多半是打开本地识别时忘了注册真实现。接下来会报「缺少 whisper-server」，**那不是真因**。");
+                    log.Write("[Whisper] 硬件门槛说「支持」，但 IAsrFileStore 仍是缺省的「不可用」实现 —— 多半是打开本地识别时忘了注册真实现。接下来会报「缺少 whisper-server」，**那不是真因**。");
                 }
                 return new WhisperEngine(
                     hardware,

@@ -24,7 +24,7 @@ namespace DradaVo.Core.Asr
             WriteAscii(span[12..16], "fmt ");
             BinaryPrimitives.WriteUInt32LittleEndian(span[16..20], 16);
             BinaryPrimitives.WriteUInt16LittleEndian(span[20..22], 1);                                    // PCM
-            BinaryPrimitives.WriteUInt16LittleEndian(span[22..24], 1);                                    // 单声道
+            BinaryPrimitives.WriteUInt16LittleEndian(span[22..24], (ushort)WhisperConstants.WhisperChannels); // 单声道
             BinaryPrimitives.WriteUInt32LittleEndian(span[24..28], (uint)WhisperConstants.WhisperSampleRate);
             BinaryPrimitives.WriteUInt32LittleEndian(span[28..32], (uint)(WhisperConstants.WhisperSampleRate * 2)); // 字节/秒
             BinaryPrimitives.WriteUInt16LittleEndian(span[32..34], 2);                                    // 块对齐

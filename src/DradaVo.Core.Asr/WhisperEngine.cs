@@ -104,7 +104,7 @@ namespace DradaVo.Core.Asr
 
             // A model already on disk is accepted on size alone and is not re-hashed.
             if (ModelDownloaded) { StartServer(); }
-            else { DownloadModel(SourceIndex: 0); }
+            else { DownloadModel(sourceIndex: 0); }
         }
 
         /// 与 `Dispose` 的区别：停止之后还允许 `EnsureStarted` 重新起。
@@ -164,9 +164,9 @@ namespace DradaVo.Core.Asr
         /// <summary>
         /// Each call starts a new generation, so any results from the previous source are ignored.
         /// </summary>
-        private void DownloadModel(int SourceIndex)
+        private void DownloadModel(int sourceIndex)
         {
-            if (SourceIndex >= WhisperConstants.ModelUrls.Length)
+            if (sourceIndex >= WhisperConstants.ModelUrls.Length)
             {
                 SetState(new WhisperState.Failed("模型下载失败"));
                 return;
@@ -180,7 +180,7 @@ namespace DradaVo.Core.Asr
             _downloadCts = cts;
 
             // Not awaited. Failures are caught inside, and the result comes back through Post.
-            _ = DownloadOneAsync(SourceIndex, gen, cts.Token);
+            _ = DownloadOneAsync(sourceIndex, gen, cts.Token);
         }
 
         private async Task DownloadOneAsync(int sourceIndex, int gen, CancellationToken ct)
