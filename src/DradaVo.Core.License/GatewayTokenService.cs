@@ -42,7 +42,7 @@ public sealed class GatewayTokenService : IGatewayTokenService
     }
 
     /// Feature-flagged off, the shared global key is used instead.
-    private bool Enabled => _prefs.TryGetBool("com.dradavo.app.gatewayTokenEnabled") ?? true;
+    private bool Enabled => _prefs.TryGetBool(LicenseConstants.PrefGatewayTokenEnabled) ?? LicenseConstants.GatewayTokenDefaultEnabled;
 
     /// <inheritdoc />
     public async Task<string?> CurrentKeyAsync()
@@ -257,8 +257,8 @@ public sealed class GatewayTokenService : IGatewayTokenService
         }
         // A missing refresh time becomes 0, the epoch, so any cached key is refreshed in the
         // background right away.
-        var refreshS = _prefs.TryGetDouble("com.dradavo.app.gatewayTokenRefreshAfter") ?? 0;
-        var expirS = _prefs.TryGetDouble("com.dradavo.app.gatewayTokenExpiresAt");
+        var refreshS = _prefs.TryGetDouble(LicenseConstants.PrefGatewayTokenRefreshAfter) ?? 0;
+        var expirS = _prefs.TryGetDouble(LicenseConstants.PrefGatewayTokenExpiresAt);
         // Without a positive expiry the stored key is treated as absent.
         if (expirS == null || expirS <= 0)
         {
@@ -272,15 +272,15 @@ public sealed class GatewayTokenService : IGatewayTokenService
     private void Store(string key, DateTimeOffset refreshAfter, DateTimeOffset expiresAt)
     {
         _secure.Write(SecureKey.GatewayApiKey, key);
-        _prefs.SetDouble("com.dradavo.app.gatewayTokenRefreshAfter", refreshAfter.ToUnixTimeMilliseconds() / 1000.0);
-        _prefs.SetDouble("com.dradavo.app.gatewayTokenExpiresAt", expiresAt.ToUnixTimeMilliseconds() / 1000.0);
+        _prefs.SetDouble(LicenseConstants.PrefGatewayTokenRefreshAfter, refreshAfter.ToUnixTimeMilliseconds() / 1000.0);
+        _prefs.SetDouble(LicenseConstants.PrefGatewayTokenExpiresAt, expiresAt.ToUnixTimeMilliseconds() / 1000.0);
     }
 
     private void ClearCache()
     {
         _secure.Delete(SecureKey.GatewayApiKey);
-        _prefs.Remove("com.dradavo.app.gatewayTokenRefreshAfter");
-        _prefs.Remove("com.dradavo.app.gatewayTokenExpiresAt");
+        _prefs.Remove(LicenseConstants.PrefGatewayTokenRefreshAfter);
+        _prefs.Remove(LicenseConstants.PrefGatewayTokenExpiresAt);
     }
 
     /// <param name="RefreshAfter">Re-fetch once this passes, while still usable.</param>
