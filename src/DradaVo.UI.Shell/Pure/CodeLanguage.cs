@@ -73,7 +73,7 @@ public static class CodeLanguages
         // before JavaScript's "=>".
         if (sample.Contains("#include") || sample.Contains("std::") || sample.Contains("vector<")) return CodeLanguage.Cpp;
         if (sample.Contains("public class ") || sample.Contains("System.out.print") || sample.Contains("public static void main")) return CodeLanguage.Java;
-        if ((sample.Contains("package main") || (sample.Contains("func ") && sample.Contains(":=")))) return CodeLanguage.Go;
+        if (sample.Contains("package main") || (sample.Contains("func ") && sample.Contains(":="))) return CodeLanguage.Go;
         if (sample.Contains("fn ") && sample.Contains("let mut")) return CodeLanguage.Rust;
         if (sample.Contains("func ") && (sample.Contains("guard let") || sample.Contains("-> [") || sample.Contains("var "))) return CodeLanguage.Swift;
         if (sample.Contains("def ") || sample.Contains("elif ") || sample.Contains("self.")) return CodeLanguage.Python;

@@ -36,7 +36,7 @@ public static class PanelGeometry
         [PanelRole.Toolbar] = new PanelPlacement(ToolbarSize, PanelAnchor.Top, OffsetX: 0d, OffsetY: -24d),
 
         // 答案窗靠显示器右边线，向左偏 24。
-        [PanelRole.Answer] = new PanelPlacement(AnswerSize, PanelAnchor.Right, OffsetX: -24d, OffsetY: 0d),
+        [PanelRole.Answer] = new PanelPlacement(AnswerSize, PanelAnchor.Right, OffsetX: AnswerFirstOffsetX, OffsetY: 0d),
         [PanelRole.Settings] = new PanelPlacement(SettingsSize, PanelAnchor.CenterY, OffsetX: 0d, OffsetY: 0d),
         [PanelRole.History] = new PanelPlacement(HistorySize, PanelAnchor.CenterY, OffsetX: 0d, OffsetY: 0d),
         [PanelRole.Login] = new PanelPlacement(LoginSize, PanelAnchor.CenterY, OffsetX: 0d, OffsetY: 0d),
@@ -48,7 +48,7 @@ public static class PanelGeometry
     /// </summary>
     public static PanelPlacement DefaultFor(PanelRole role) => Defaults[role];
     /// <summary>
-    /// This equals the Answer default OffsetX of -24.
+    /// The Answer default OffsetX.
     /// </summary>
     public const double AnswerFirstOffsetX = -24d;
     public const double AnswerReflowOffsetX = -40d;

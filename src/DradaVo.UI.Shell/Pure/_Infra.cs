@@ -49,10 +49,10 @@ internal sealed class 订阅线程回调表
         if (h is null) return;
         lock (_gate)
         {
-            var ys = new (EventHandler, SynchronizationContext, int)[_subs.Length + 1];
-            Array.Copy(_subs, ys, _subs.Length);
-            ys[^1] = (h, SynchronizationContext.Current, Environment.CurrentManagedThreadId);
-            _subs = ys;
+            var next = new (EventHandler, SynchronizationContext, int)[_subs.Length + 1];
+            Array.Copy(_subs, next, _subs.Length);
+            next[^1] = (h, SynchronizationContext.Current, Environment.CurrentManagedThreadId);
+            _subs = next;
         }
     }
 
@@ -63,12 +63,12 @@ internal sealed class 订阅线程回调表
         {
             // Takes out the most recently added matching entry, as removing from a multicast
             // delegate does. A handler that was never added is ignored.
-            var q = Array.FindLastIndex(_subs, s => s.Item1 == h);
-            if (q < 0) return;
-            var ys = new (EventHandler, SynchronizationContext, int)[_subs.Length - 1];
-            Array.Copy(_subs, 0, ys, 0, q);
-            Array.Copy(_subs, q + 1, ys, q, _subs.Length - q - 1);
-            _subs = ys;
+            var idx = Array.FindLastIndex(_subs, s => s.函数 == h);
+            if (idx < 0) return;
+            var next = new (EventHandler, SynchronizationContext, int)[_subs.Length - 1];
+            Array.Copy(_subs, 0, next, 0, idx);
+            Array.Copy(_subs, idx + 1, next, idx, _subs.Length - idx - 1);
+            _subs = next;
         }
     }
 

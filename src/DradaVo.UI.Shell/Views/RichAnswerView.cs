@@ -105,7 +105,7 @@ public sealed class RichAnswerView : UserControl
     /// </summary>
     private void Refresh()
     {
-        var segments = MarkdownCodeSplitter.Segments(DisplayText.Cap(AnswerText, 80000));
+        var segments = MarkdownCodeSplitter.Segments(DisplayText.Cap(AnswerText, DisplayText.MaxDisplayChars));
         var old = new List<AnswerSegment>(_shown.Count);
         foreach (var s in _shown)
         {
@@ -254,7 +254,7 @@ public sealed class RichAnswerView : UserControl
             Code = segment.Text,
             CodeLang = segment.Language,
             ShowLineNumbers = false,
-            MaxHighlightedLines = 250,
+            MaxHighlightedLines = CodeBoardModel.InAnswerMaxHighlightedLines,
             Margin = new Thickness(10, 8, 10, 8),
         };
 
