@@ -26,7 +26,7 @@ public sealed class InterviewContextStore : IInterviewContextStore, INotifyPrope
 
     private string _targetCompany = "";
     private string _targetRole = "";
-    private string _codingLanguage = "Python";
+    private string _codingLanguage = CodingLanguages.Default;
     private string _interviewPremise = "";
     private string _resumeFileName = "";
     private bool _hasResume;
@@ -52,11 +52,11 @@ public sealed class InterviewContextStore : IInterviewContextStore, INotifyPrope
         _pdf = pdf;
         _log = log ?? NullLogSink.Instance;
 
-        _targetCompany = preferences.TryGetString("com.dradavo.app.targetCompany") ?? "";
-        _targetRole = preferences.TryGetString("com.dradavo.app.targetRole") ?? "";
-        _codingLanguage = preferences.TryGetString("com.dradavo.app.codingLanguage") ?? "Python";
-        _resumeFileName = preferences.TryGetString("com.dradavo.app.resumeFileName") ?? "";
-        _interviewPremise = preferences.TryGetString("com.dradavo.app.interviewPremise") ?? "";
+        _targetCompany = preferences.TryGetString(ChatConstants.PrefKeyTargetCompany) ?? "";
+        _targetRole = preferences.TryGetString(ChatConstants.PrefKeyTargetRole) ?? "";
+        _codingLanguage = preferences.TryGetString(ChatConstants.PrefKeyCodingLanguage) ?? CodingLanguages.Default;
+        _resumeFileName = preferences.TryGetString(ChatConstants.PrefKeyResumeFileName) ?? "";
+        _interviewPremise = preferences.TryGetString(ChatConstants.PrefKeyInterviewPremise) ?? "";
         _hasResume = resumeStore.Exists;
     }
 
@@ -69,13 +69,13 @@ public sealed class InterviewContextStore : IInterviewContextStore, INotifyPrope
         _hasResume,
         _isImportingResume);
 
-    public void SetTargetCompany(string value) => SetPreference(ref _targetCompany, value, "com.dradavo.app.targetCompany");
-    public void SetTargetRole(string value) => SetPreference(ref _targetRole, value, "com.dradavo.app.targetRole");
-    public void SetCodingLanguage(string value) => SetPreference(ref _codingLanguage, value, "com.dradavo.app.codingLanguage");
-    public void SetInterviewPremise(string value) => SetPreference(ref _interviewPremise, value, "com.dradavo.app.interviewPremise");
+    public void SetTargetCompany(string value) => SetPreference(ref _targetCompany, value, ChatConstants.PrefKeyTargetCompany);
+    public void SetTargetRole(string value) => SetPreference(ref _targetRole, value, ChatConstants.PrefKeyTargetRole);
+    public void SetCodingLanguage(string value) => SetPreference(ref _codingLanguage, value, ChatConstants.PrefKeyCodingLanguage);
+    public void SetInterviewPremise(string value) => SetPreference(ref _interviewPremise, value, ChatConstants.PrefKeyInterviewPremise);
 
     /// <summary>按 maxChars 截断；超限追加 "\n…(已截断)"。</summary>
-    public string ResumeText(int maxChars = 8000)
+    public string ResumeText(int maxChars = ChatConstants.ResumePromptLimit)
     {
         if (!_hasResume) return "";
         var raw = _resumeStore.ReadText();
@@ -168,11 +168,11 @@ public sealed class InterviewContextStore : IInterviewContextStore, INotifyPrope
             cleaned = cleaned.Trim();
 
             _log.Write($"[Resume] 提取完成 {TextUnits.Count(cleaned)} 字（累计 {sw.ElapsedMilliseconds} ms）");
-            if (TextUnits.Count(cleaned) < 20)
+            if (TextUnits.Count(cleaned) < ChatConstants.ResumeMinChars)
                 return Done("未能提取到足够文字（可能是加密 PDF / 纯图片质量过低）", null, sw);
 
             var chat = AiChat;
-            if (chat is { IsConfigured: true } && TextUnits.Count(cleaned) > 80)
+            if (chat is { IsConfigured: true } && TextUnits.Count(cleaned) > ChatConstants.ResumePolishMinChars)
             {
                 var polishStart = sw.ElapsedMilliseconds;
                 _log.Write("[Resume] AI 整理开始");
@@ -191,8 +191,7 @@ public sealed class InterviewContextStore : IInterviewContextStore, INotifyPrope
             if (writeErr is not null) return Done("保存失败：" + writeErr, null, sw);
             SetResumeFileName(picked.FileName);
             SetHasResume(true);
-            var doneText = $"已导入并提取：{_resumeFileName}（{TextUnits.Count(cleaned)} 字）";
-            return Done(doneText, $"已导入并提取：.{ext}（{TextUnits.Count(cleaned)} 字）", sw);
+            return Done($"已导入并提取：{_resumeFileName}（{TextUnits.Count(cleaned)} 字）", $"已导入并提取：.{ext}（{TextUnits.Count(cleaned)} 字）", sw);
         }
         finally
         {
@@ -212,10 +211,10 @@ public sealed class InterviewContextStore : IInterviewContextStore, INotifyPrope
     private async Task<string> ExtractPdfSmartAsync(ReadOnlyMemory<byte> pdf)
     {
         var layered = _pdf.ExtractTextLayer(pdf);
-        if (layered is not null && TextUnits.Count(layered) >= 40)
+        if (layered is not null && TextUnits.Count(layered) >= ChatConstants.PdfTextLayerMinChars)
             return layered;
-        var ocred = await _pdf.OcrAsync(pdf, 8).ConfigureAwait(false);
-        if (TextUnits.Count(ocred) >= 20)
+        var ocred = await _pdf.OcrAsync(pdf, ChatConstants.PdfOcrMaxPages).ConfigureAwait(false);
+        if (TextUnits.Count(ocred) >= ChatConstants.PdfOcrMinChars)
             return ocred;
         if (layered is not null)
             return layered;
@@ -232,7 +231,7 @@ public sealed class InterviewContextStore : IInterviewContextStore, INotifyPrope
     private void SetResumeFileName(string value)
     {
         _resumeFileName = value;
-        _preferences.SetString("com.dradavo.app.resumeFileName", value);
+        _preferences.SetString(ChatConstants.PrefKeyResumeFileName, value);
         Raise(nameof(State));
     }
 

@@ -41,29 +41,28 @@ public sealed class InterviewSessionStore : IInterviewSessionStore, INotifyPrope
                     "CURRENT PROBLEM CODE / 当前题目相关代码（后续追问必须对照此代码，不要另起炉灶）:\n```\n" + active + "\n```");
         }
         var total = _turns.Count;
-        var recentTake = Math.Min(5, total);
+        var recentTake = Math.Min(ChatConstants.FullTurns, total);
         var recent = _turns.Skip(total - recentTake).ToList();
         var old = _turns.Take(total - recentTake).ToList();
-        var medTake = Math.Min(10, old.Count);
+        var medTake = Math.Min(ChatConstants.SummaryTurns, old.Count);
         var med = old.Skip(old.Count - medTake).ToList();
         var olderOmitted = old.Take(old.Count - medTake).ToList();
-        const string noFab = "压缩条目只保留要点。若被追问的细节不在其中，如实说记不清具体细节，不要编造。";
         if (olderOmitted.Count > 0)
         {
             var lines = new List<string>
             {
-                "EARLIEST (最早的题；仅题号+题目+结论，细节未保留。" + noFab + "):",
+                "EARLIEST (最早的题；仅题号+题目+结论，细节未保留。" + Prompts.NoFabricate + "):",
             };
             foreach (var t in olderOmitted)
-                lines.Add($"[Turn {t.Index}] {TextUnits.Prefix(t.Question, 40)} → {TextUnits.Prefix(t.ShortAnswer, 70)}");
+                lines.Add($"[Turn {t.Index}] {TextUnits.Prefix(t.Question, ChatConstants.EarliestQuestionLimit)} → {TextUnits.Prefix(t.ShortAnswer, ChatConstants.EarliestShortAnswerLimit)}");
             parts.Add(string.Join("\n", lines));
         }
         if (med.Count > 0)
         {
-            var lines = new List<string> { "EARLIER (要点摘要。" + noFab + "):" };
+            var lines = new List<string> { "EARLIER (要点摘要。" + Prompts.NoFabricate + "):" };
             foreach (var t in med)
             {
-                var line = $"[Turn {t.Index}] Q: {TextUnits.Prefix(t.Question, 60)} | A: {TextUnits.Prefix(t.ShortAnswer, 160)}";
+                var line = $"[Turn {t.Index}] Q: {TextUnits.Prefix(t.Question, ChatConstants.EarlierQuestionLimit)} | A: {TextUnits.Prefix(t.ShortAnswer, ChatConstants.EarlierShortAnswerLimit)}";
                 if (t.CodeSignature.Length > 0)
                     line += " | code: " + t.CodeSignature;
                 lines.Add(line);
@@ -76,7 +75,7 @@ public sealed class InterviewSessionStore : IInterviewSessionStore, INotifyPrope
             foreach (var t in recent)
                 parts.Add(
                     $"[Turn {t.Index}]\nQ: {t.Question}\n" +
-                    $"A: {TextUnits.Prefix(t.Answer, 2500)}");
+                    $"A: {TextUnits.Prefix(t.Answer, ChatConstants.RecentAnswerLimit)}");
         }
         return string.Join("\n\n", parts);
     }
@@ -88,26 +87,26 @@ public sealed class InterviewSessionStore : IInterviewSessionStore, INotifyPrope
         var signature = ExtractCodeSignatureCore(code);
         var turn = new Turn(Guid.NewGuid(), index, question, answer, code, shortAnswer, signature, _clock.UtcNow);
         _turns.Add(turn);
-        if (_turns.Count > 40) _turns.RemoveRange(0, _turns.Count - 40);
+        if (_turns.Count > ChatConstants.MaxSessionTurns) _turns.RemoveRange(0, _turns.Count - ChatConstants.MaxSessionTurns);
         if (code.Length > 0)
         {
             _activeCodeBoard = code;
-            Raise("ActiveCodeBoard");
+            Raise(nameof(ActiveCodeBoard));
         }
 
         var local = new Turn(
             Guid.NewGuid(),
             index,
-            TextUnits.Prefix(question, 800),
+            TextUnits.Prefix(question, ChatConstants.HistoryQuestionLimit),
             answer,
-            TextUnits.Prefix(code, 8000),
+            TextUnits.Prefix(code, ChatConstants.HistoryCodeLimit),
             shortAnswer,
             signature,
             turn.CreatedAt);
         _localHistory.Insert(0, local);
-        if (_localHistory.Count > 40) _localHistory.RemoveRange(40, _localHistory.Count - 40);
-        Raise("Turns");
-        Raise("LocalHistory");
+        if (_localHistory.Count > ChatConstants.MaxLocalHistory) _localHistory.RemoveRange(ChatConstants.MaxLocalHistory, _localHistory.Count - ChatConstants.MaxLocalHistory);
+        Raise(nameof(Turns));
+        Raise(nameof(LocalHistory));
     }
 
     public void BeginNewProblemRound(bool clearCode)
@@ -115,7 +114,7 @@ public sealed class InterviewSessionStore : IInterviewSessionStore, INotifyPrope
         if (clearCode)
         {
             _activeCodeBoard = "";
-            Raise("ActiveCodeBoard");
+            Raise(nameof(ActiveCodeBoard));
         }
     }
 
@@ -124,9 +123,9 @@ public sealed class InterviewSessionStore : IInterviewSessionStore, INotifyPrope
         _turns.Clear();
         _activeCodeBoard = "";
         if (!keepHistory) _localHistory.Clear();
-        Raise("Turns");
-        Raise("ActiveCodeBoard");
-        Raise("LocalHistory");
+        Raise(nameof(Turns));
+        Raise(nameof(ActiveCodeBoard));
+        Raise(nameof(LocalHistory));
     }
 
     public string ExtractPrimaryCode(string text) => ExtractPrimaryCodeCore(text);
@@ -156,7 +155,7 @@ public sealed class InterviewSessionStore : IInterviewSessionStore, INotifyPrope
         var fenceStart = answer.IndexOf("```", StringComparison.Ordinal);
         var core = (fenceStart >= 0 ? answer[..fenceStart] : answer).Trim().Replace("\r", " ").Replace("\n", " ");
         var squashed = string.Join(" ", core.Split([' '], StringSplitOptions.RemoveEmptyEntries));
-        return TextUnits.Prefix(squashed, 160);
+        return TextUnits.Prefix(squashed, ChatConstants.ShortAnswerLimit);
     }
 
     public string ExtractCodeSignature(string code) => ExtractCodeSignatureCore(code);
@@ -166,7 +165,7 @@ public sealed class InterviewSessionStore : IInterviewSessionStore, INotifyPrope
         if (code.Length == 0) return "";
         var match = SignatureRegex.Match(code);
         if (!match.Success || match.Groups.Count < 2) return "";
-        return TextUnits.Prefix(match.Groups[1].Value.Trim(), 60);
+        return TextUnits.Prefix(match.Groups[1].Value.Trim(), ChatConstants.CodeSignatureLimit);
     }
 
     private void Raise(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));

@@ -10,7 +10,7 @@ namespace DradaVo.Core.Chat;
 
 public sealed partial class SelviDexService
 {
-    /// <summary>✅ 非流式 chat/completions：同一端点、同一取钥规则（keyOverride 优先），取第一个 choice 的文本。
+    /// <summary>非流式 chat/completions：同一端点、同一取钥规则（keyOverride 优先），取第一个 choice 的文本。
     /// 401 且允许重试 → 刷新网关 token 后再试一次；其余失败按流式那边的口径抛 ApiException / NetworkException；
     /// 停在 max_tokens 上时追加截断提示。</summary>
     private async Task<string> NonStreamChatAsync(JsonArray messages, int maxTokens, bool allowRetry, CancellationToken ct,

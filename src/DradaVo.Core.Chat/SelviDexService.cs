@@ -60,7 +60,7 @@ public sealed partial class SelviDexService : IAIChat, ICancellableAnalysis
     {
         get
         {
-            var gatewayEnabled = _preferences.TryGetBool("com.dradavo.app.gatewayTokenEnabled").GetValueOrDefault(true);
+            var gatewayEnabled = _preferences.TryGetBool(ChatConstants.PrefKeyGatewayTokenEnabled).GetValueOrDefault(ChatConstants.GatewayTokenDefaultEnabled);
             var hasKey = !string.IsNullOrEmpty(_secure.Read(SecureKey.SelviDexApiKey));
             if (gatewayEnabled)
                 return !string.IsNullOrEmpty(_secure.Read(SecureKey.GatewayToken)) | hasKey;
@@ -71,7 +71,7 @@ public sealed partial class SelviDexService : IAIChat, ICancellableAnalysis
     private string ModelName()
     {
         var stored = _secure.Read(SecureKey.SelviDexModel) ?? "";
-        return (stored.Length == 0 || ChatConstants.StaleModels.Contains(stored)) ? "gpt-5.5" : stored;
+        return (stored.Length == 0 || ChatConstants.StaleModels.Contains(stored)) ? ChatConstants.PinnedModel : stored;
     }
 
     private string SystemPrompt(AppLang lang, string? liveNote)
@@ -96,7 +96,7 @@ public sealed partial class SelviDexService : IAIChat, ICancellableAnalysis
         var codingLang = _context.State.CodingLanguage;
         // Images are re-encoded to at most 1280 with quality 0.68 to shrink the upload; if that
         // fails, the original bytes are sent unchanged.
-        var image = _recompressor.TryRecompress(imageJpeg, 1280, 0.68, out var recompressed, out var recompressError)
+        var image = _recompressor.TryRecompress(imageJpeg, ChatConstants.VisionMaxSide, ChatConstants.VisionQuality, out var recompressed, out var recompressError)
             ? recompressed
             : imageJpeg;
         if (recompressError != null) _log.Write("[SelviDex] recompress failed, use original: " + recompressError);
@@ -113,13 +113,13 @@ public sealed partial class SelviDexService : IAIChat, ICancellableAnalysis
                     new JsonObject
                     {
                         ["type"] = "image_url",
-                        ["image_url"] = new JsonObject { ["url"] = "data:image/jpeg;base64," + base64, ["detail"] = "low" }
+                        ["image_url"] = new JsonObject { ["url"] = "data:image/jpeg;base64," + base64, ["detail"] = ChatConstants.VisionDetail }
                     }
                 }
             }
         };
         // Screenshots get a larger token budget (2200) than transcripts (1800).
-        var text = await StreamChatAsync(messages, 2200, onPartial, ct).ConfigureAwait(false);
+        var text = await StreamChatAsync(messages, ChatConstants.MaxTokensScreenshot, onPartial, ct).ConfigureAwait(false);
         return new AnalyzeResult(text, resolved.RawValue(), null);
     }
 
@@ -136,7 +136,7 @@ public sealed partial class SelviDexService : IAIChat, ICancellableAnalysis
             new JsonObject { ["role"] = "system", ["content"] = SystemPrompt(resolved, liveNote) },
             new JsonObject { ["role"] = "user", ["content"] = Prompts.TranscriptAsk(transcript, codingLang, resolved) }
         };
-        var text = await StreamChatAsync(messages, 1800, onPartial, ct).ConfigureAwait(false);
+        var text = await StreamChatAsync(messages, ChatConstants.MaxTokensTranscript, onPartial, ct).ConfigureAwait(false);
         return new AnalyzeResult(text, resolved.RawValue(), null);
     }
 
@@ -144,22 +144,22 @@ public sealed partial class SelviDexService : IAIChat, ICancellableAnalysis
     {
         // Input is cut to its first 12000 units before sending, so an oversized résumé is
         // summarised from its beginning only.
-        var clipped = TextUnits.Prefix(raw, 12000);
+        var clipped = TextUnits.Prefix(raw, ChatConstants.ResumeRawLimitForPolish);
         var messages = new JsonArray
         {
             new JsonObject
             {
                 ["role"] = "system",
-                ["content"] = "你是简历信息抽取器。把输入整理成简洁中文简历摘要：姓名/联系方式、教育、工作经历（公司·职位·时间·要点）、项目、技能。保留事实，勿编造。不要客套话。"
+                ["content"] = Prompts.PolishResumeSystem
             },
             new JsonObject { ["role"] = "user", ["content"] = clipped }
         };
         // Runs non-streaming and cannot be cancelled; allowRetry is true, unlike the post-401
         // retry below.
-        return NonStreamChatAsync(messages, 1200, true, CancellationToken.None, null);
+        return NonStreamChatAsync(messages, ChatConstants.MaxTokensPolishResume, true, CancellationToken.None, null);
     }
 
-    /// <summary>✅ 流式 chat/completions；401 → 刷新网关 token 后以非流式重试一次；
+    /// <summary>流式 chat/completions；401 → 刷新网关 token 后以非流式重试一次；
     /// 非 2xx 或空流 → 非流式整段。</summary>
     private async Task<string> StreamChatAsync(JsonArray messages, int maxTokens, Action<string>? onPartial, CancellationToken ct)
     {
@@ -228,7 +228,7 @@ public sealed partial class SelviDexService : IAIChat, ICancellableAnalysis
                 if (data == "[DONE]") break;
                 JsonObject? chunk;
                 try { chunk = JsonNode.Parse(data) as JsonObject; }
-                catch (JsonException) { continue; } // 半截 JSON：跳过（等价 optJSONObject 返回 null）
+                catch (JsonException) { continue; } // 半截 JSON：跳过
                 if (chunk is null) continue;
                 if (chunk["error"] is JsonObject err) // 流式错误帧（非 [DONE]）
                 {
@@ -268,7 +268,7 @@ public sealed partial class SelviDexService : IAIChat, ICancellableAnalysis
                     // emits wait for PartialThrottle, except while the text is under 40 units, so
                     // the opening words appear immediately.
                     if (current.Trim().Length > 0 &&
-                        (now - lastEmit >= ChatConstants.PartialThrottle || TextUnits.Count(current) < 40))
+                        (now - lastEmit >= ChatConstants.PartialThrottle || TextUnits.Count(current) < ChatConstants.PartialNoThrottleChars))
                     {
                         lastEmit = now;
                         Emit(onPartial, current);
@@ -348,7 +348,7 @@ public sealed partial class SelviDexService : IAIChat, ICancellableAnalysis
         {
             ["model"] = ModelName(),
             ["messages"] = (JsonNode)messages.DeepClone(),
-            ["temperature"] = 0.7
+            ["temperature"] = ChatConstants.Temperature
         };
         if (stream) body["stream"] = true;
         // max_tokens is always sent, so every mode shares the caller's budget.
@@ -361,7 +361,7 @@ public sealed partial class SelviDexService : IAIChat, ICancellableAnalysis
         };
         return new HttpRequest(
             "POST",
-            "https://www.qianyuanapi.top/v1/chat/completions",
+            ChatConstants.PinnedBaseUrl + ChatConstants.ChatCompletionsPath,
             headers,
             System.Text.Encoding.UTF8.GetBytes(body.ToJsonString()),
             ChatConstants.RequestTimeout);
