@@ -19,9 +19,9 @@ public static class 契约豁免表
         new 点名豁免(typeof(IWebSocketLink),
             "一条连接一个，由 IWebSocketFactory.Open(url, headers) 产出"),
         new 点名豁免(typeof(ITranscribeSession),
-            "一次会话一个，由 20 的转写服务开出来"),
+            "一次会话一个，由实时转写服务开出来"),
         new 点名豁免(typeof(IOrchestratorState),
-            "从 IUiCommands.State 上取（契约只规定「能读什么 + 会通知」，不规定 23 怎么存）"),
+            "从 IUiCommands.State 上取（契约只规定「能读什么 + 会通知」，不规定编排器怎么存）"),
     ];
 
     /// <summary>
@@ -31,9 +31,9 @@ public static class 契约豁免表
     [
         new 刻意不接(
             typeof(IRedeemService),
-            "21-核心-授权网关",
-            "代理兑换的端点今天既不在卡密后端上（`grep agent` 零命中），走遗留后端又必然发不出请求（accessToken 恒为 nil，唯一两个写入点在从未被实例化的 LoginView）。★ 宁可不显示，也不要给用户一个点下去必然报错的按钮 —— 31 的 ShowRedeem 靠的就是它为 null",
-            "代理兑换已决定不做（用户 2026-10-05，见 `00-总控/已决定不做.md`）；将来单独立项做了，21 的 AddLicense(通道) 传一个进来即可，21 与 31 都不用改",
-            "21-核心-授权网关（它传了通道，这一格当场变红，那是设计不是意外）"),
+            "授权网关",
+            "代理兑换的端点今天既不在卡密后端上（`grep agent` 零命中），走遗留后端又必然发不出请求（accessToken 恒为 nil，唯一两个写入点在从未被实例化的 LoginView）。★ 宁可不显示，也不要给用户一个点下去必然报错的按钮 —— ShowRedeem 靠的就是它为 null",
+            "代理兑换已决定不做；将来单独立项做了，AddLicense 传一个通道进来即可，授权与设置页都不用改",
+            "授权网关（它传了通道，这一格当场变红，那是设计不是意外）"),
     ];
 }

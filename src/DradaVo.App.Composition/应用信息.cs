@@ -34,7 +34,7 @@ public sealed class 应用信息 : IAppInfo
             : (程序集版本.Revision <= 0 ? 程序集版本.Build : 程序集版本.Revision).ToString(CultureInfo.InvariantCulture);
 
         if ((_version is "0.0.0" or "1.0.0") && 日志 != null)
-            日志("[App] ⚠\uFE0F 版本号是 SDK 默认值（" + _version + "）—— **分不出是 `Directory.Build.props` 没填，还是填了默认值**。别拿这个值当发布版本；G3 的版本比较也会因此失准。");
+            日志("[App] ⚠\uFE0F 版本号是 SDK 默认值（" + _version + "）—— **分不出是 `Directory.Build.props` 没填，还是填了默认值**。别拿这个值当发布版本；版本比较也会因此失准。");
     }
 
     public string Version => _version;

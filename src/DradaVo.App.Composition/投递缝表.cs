@@ -15,13 +15,13 @@ public static class 投递缝表
         new("DradaVo.Platform.Audio", "AddAudio",
             "OnFrame / OnLevel / OnStreamStopped 留在 WASAPI 采集线程"),
         new("DradaVo.Core.Realtime", "AddRealtime",
-            "20 是单线程状态机：就绪超时、等最终稿、看门狗、静音提交全在调度器回调里改状态"),
+            "实时转写是单线程状态机：就绪超时、等最终稿、看门狗、静音提交全在调度器回调里改状态"),
         new("DradaVo.Core.License", "AddLicense",
             "8 个通知站点在心跳的线程池线程上发 —— 含 LicenseForceQuit（退出进程）"),
         new("DradaVo.Core.Chat", "AddChat",
             "onPartial 在线程池线程上同步调 → 每一道流式答案都可能抛跨线程"),
         new("DradaVo.Core.Orchestration", "AddOrchestration",
-            "热键自愈静默空转（12 的 EnsureRunning 从非 UI 线程调会拒绝并只打日志）；流式答案同上"),
+            "热键自愈静默空转（EnsureRunning 从非 UI 线程调会拒绝并只打日志）；流式答案同上"),
     ];
 
     /// <summary>方法名单，给自引清单测试用。</summary>

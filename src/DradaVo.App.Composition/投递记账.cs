@@ -7,7 +7,7 @@ public sealed class 投递记账
 {
     private readonly Action<Action> _投递器;
     private readonly List<string> _领过 = [];
-    private readonly Lock门 _门 = new();
+    private readonly Lock _门 = new();
 
     public 投递记账(Action<Action> 投递器) =>
         _投递器 = 投递器 ?? throw new ArgumentNullException(nameof(投递器));
@@ -21,7 +21,7 @@ public sealed class 投递记账
         // names.
         if (!投递缝表.方法名.Contains(缝名, StringComparer.Ordinal))
             throw new ArgumentException(
-                $"「{缝名}」不在 投递缝表 里。新开的缝要先登记进表（A-40-91 也会红），再来领。",
+                $"「{缝名}」不在 投递缝表 里。新开的缝要先登记进表，再来领。",
                 nameof(缝名));
         // Repeated claims are recorded once, in first-claim order.
         lock (_门)
@@ -42,9 +42,5 @@ public sealed class 投递记账
         var 领 = 记下的();
         // Follows the table order and is empty once every seam has been claimed.
         return[..投递缝表.方法名.Where(m => !领.Contains(m, StringComparer.Ordinal))];
-    }
-
-    private sealed class Lock门
-    {
     }
 }

@@ -1,6 +1,6 @@
 namespace DradaVo.App.Composition;
 
-/// <summary>轨道 0（条件4 · 图纸3.0-4）：条件1/2 允许的未接线轨。</summary>
+/// <summary>允许暂不接线的轨：归属、能力、原因，以及装占位的动作。</summary>
 public sealed record 未接线项(string 归属, string 能力, string 为什么, Action<Microsoft.Extensions.DependencyInjection.IServiceCollection> 装占位);
 
 /// <summary>

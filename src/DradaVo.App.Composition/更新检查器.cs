@@ -6,7 +6,7 @@ namespace DradaVo.App.Composition;
 
 public sealed class 更新检查器
 {
-    public static readonly TimeSpan 周期 = TimeSpan.FromHours(12); // planning/modules/app.md §5.3
+    public static readonly TimeSpan 周期 = TimeSpan.FromHours(12);
 
     /// 启动后容差 —— 5 分钟
     public static readonly TimeSpan 容差 = TimeSpan.FromMinutes(5);
@@ -45,7 +45,7 @@ public sealed class 更新检查器
     /// <param name="交互">用户主动点的才 true；false 是 12 小时定时器那次</param>
     public async Task<检查结果> 检查一次Async(bool 交互, CancellationToken ct = default)
     {
-        // app.md §5.3：没地址就不发请求；静默 = 只记一行日志，交互 = 弹明确提示。
+        // 没地址就不发请求；静默 = 只记一行日志，交互 = 弹明确提示。
         if (_manifestUrl == null)
         {
             if (交互) return new 检查结果(更新结论.未配置, null, $"暂未开启在线更新。当前版本 {_app.Version}（{_app.Build}），请从官网 dradavo.tech 下载。");
@@ -91,7 +91,7 @@ public sealed class 更新检查器
         if (m == null)
             return new 检查结果(更新结论.拉取失败, null, "manifest 里没有 version 字段");
 
-        // app.md §5.3 伪代码：成功拉到最新版后 SetDouble("com.dradavo.app.lastUpdateCheck", unixtime)。
+        // 成功拉到最新版后记下检查时间（unix 秒）。
         _prefs.SetDouble(上次检查时间键, _clock.UtcNow.ToUnixTimeSeconds());
 
         // Only a negative result reports an update. An online version equal to or below the local
@@ -105,7 +105,7 @@ public sealed class 更新检查器
             : new 检查结果(更新结论.已是最新, m, "已是最新（" + _app.Version + "）");
     }
 
-    /// 解析 manifest.json。app.md §5.3 的字段：version · build · download_url · release_notes · mandatory。
+    /// 解析 manifest.json。字段：version · build · download_url · release_notes · mandatory。
     /// 缺 version 就返回 null；只有 version 也算合法。
     /// 用 JsonDocument 读单个字符串属性，不写 JSON 解析器。
     public static 更新清单? 解析(string json)

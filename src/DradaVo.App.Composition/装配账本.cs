@@ -59,7 +59,7 @@ public sealed class 装配账本
             catch (Exception e) { 结论.Add(核对结论.判红(代号, $"解析 {派.接口类型.Name} 抛了 {e.GetType().Name}：{e.Message}")); continue; }
 
             结论.Add(实例 is null
-                ? 核对结论.判红(代号, 派.接口类型.Name + " 解析不出来 —— 它从隐身接缝上派生，**没有它，23 的编排器整个退回占位**（2026-09-07 真机上发生过）。")
+                ? 核对结论.判红(代号, 派.接口类型.Name + " 解析不出来 —— 它从隐身接缝上派生，**没有它，编排器整个退回占位**。")
                 : 核对结论.通过(代号, $"{派.接口类型.Name} → {实例.GetType().Name}（从接缝派生）"));
         }
 
@@ -86,7 +86,7 @@ public sealed class 装配账本
 
     private 核对结论 核对隐身(Func<Type, object> 解析)
     {
-        const string 代号 = "T4/隐身接线";
+        const string 代号 = "隐身接线";
         if (隐身 is null)
             return 核对结论.判红(代号, "装配时没有任何隐身接线声明 —— 悬浮窗【不会被密封】，隐身徽章恒显示「隐身未验证」。（正常路径下这一条不该出现：声明是 接线包 的必填构造参数。）");
 
@@ -95,7 +95,7 @@ public sealed class 装配账本
         catch (Exception e) { return 核对结论.判红(代号, $"解析 {隐身.接缝类型.Name} 时抛了 {e.GetType().Name}：{e.Message}"); }
 
         if (实例 is null)
-            return 核对结论.判红(代号, "容器里没有 " + 隐身.接缝类型.Name + " —— 30 的壳会退到兜底实现，悬浮窗不密封、自检恒为「未验证」。");
+            return 核对结论.判红(代号, "容器里没有 " + 隐身.接缝类型.Name + " —— 壳会退到兜底实现，悬浮窗不密封、自检恒为「未验证」。");
 
         var 类型 = 实例.GetType();
         if (隐身.兜底类型.IsAssignableFrom(类型))
@@ -112,7 +112,7 @@ public sealed class 装配账本
         if (!是真的)
             return 核对结论.判红(代号, 类型.Name + " 自己说它**不是**真的隐身实现（有真实现=false）—— 悬浮窗不会被密封。");
 
-        return 核对结论.通过(代号, $"隐身接线已接上：{隐身.接缝类型.Name} → {类型.Name}（不是兜底，且自称真实现）" + "。★ 接上 ≠ 隐身成立 —— 真证据是 10 的抓帧自检与 12 的截图。");
+        return 核对结论.通过(代号, $"隐身接线已接上：{隐身.接缝类型.Name} → {类型.Name}（不是兜底，且自称真实现）" + "。★ 接上 ≠ 隐身成立 —— 真证据是抓帧自检与截图。");
     }
 
     public static IReadOnlyList<核对结论> 只要红的(IEnumerable<核对结论> 全部) => 全部.Where(c => !c.过).ToList();

@@ -20,7 +20,7 @@ public sealed class CompositionTests
 
         Assert.Contains(checks, c => c.代号 == "轨道/012" && c.过);
         Assert.Contains(checks, c => c.代号 == "轨道/099" && !c.过);
-        Assert.Contains(checks, c => c.代号 == "T4/隐身接线" && c.过);
+        Assert.Contains(checks, c => c.代号 == "隐身接线" && c.过);
         Assert.IsType<文件日志>(sp.GetRequiredService<ILogSink>());
     }
 
@@ -45,7 +45,7 @@ public sealed class CompositionTests
         var ledger = 装配核心.装配(services, new 接线包([], TestStealth.Declaration(real: false), [], []));
         using var sp = services.BuildServiceProvider();
 
-        var stealth = Assert.Single(ledger.核对(sp.GetService!), c => c.代号 == "T4/隐身接线");
+        var stealth = Assert.Single(ledger.核对(sp.GetService!), c => c.代号 == "隐身接线");
 
         Assert.False(stealth.过);
     }
