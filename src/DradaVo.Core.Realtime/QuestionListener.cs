@@ -17,7 +17,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 	private readonly IClock _clock;
 	private readonly IScheduler _scheduler;
 	private readonly ILogSink _log;
-	private const string M = QuestionListenerConstants.LogModule;
+	private const string LogTag = QuestionListenerConstants.LogModule;
 
 	private bool _wantRunning;
 	private bool _startScheduled;
@@ -162,7 +162,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 
 		// 8000 samples at 16 kHz is 0.5 s. Shorter buffers skip the final local pass and keep the
 		// last partial.
-		if (UseLocal && _whisperSamples.Count > 8000)
+		if (UseLocal && _whisperSamples.Count > QuestionListenerConstants.WhisperMinCommitSamples)
 		{
 			var chunk = _whisperSamples.ToArray();
 			// Bumping the generation before awaiting makes any in-flight partial discard its
@@ -378,7 +378,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 		}
 		if (error is not null)
 		{
-			_log.Write($"{M} speech err: {error}");
+			_log.Write($"{LogTag} speech err: {error}");
 			_recognitionErrorRestart?.Dispose();
 			// Repeated errors collapse into one restart after RecognitionErrorRestartDelay,
 			// because each new error replaces the pending one.
@@ -416,7 +416,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 		{
 			_resamplerSourceRate = frame.Format.SampleRate;
 			_resamplerChannels = frame.Format.Channels;
-			_realtimeResampler = new StreamResampler(_resamplerSourceRate, 24000);
+			_realtimeResampler = new StreamResampler(_resamplerSourceRate, RealtimeConstants.RealtimeSampleRate);
 			_whisperResampler = new StreamResampler(_resamplerSourceRate, QuestionListenerConstants.WhisperRate);
 		}
 		var realtimeMono = _realtimeResampler.Process(mono);
@@ -447,7 +447,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 			IsRunning = false;
 			_startScheduled = false;
 			StatusText = Tr("音频监听不可用", "Audio listen unavailable");
-			_log.Write($"{M} start failed: {failure}");
+			_log.Write($"{LogTag} start failed: {failure}");
 			// A failed start retries through Start after StartRetryDelay, as long as running is
 			// still wanted.
 			if (_wantRunning)
@@ -464,14 +464,14 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 		BeginRecognition(force: true);
 		ScheduleSpeechRestart();
 		ScheduleWatchdog();
-		_log.Write($"{M} started OK");
+		_log.Write($"{LogTag} started OK");
 	}
 
 	// Reconnect with ~1.2s debounce.
 	private void HandleStreamStopped(string? reason)
 	{
 		if (_disposed) return;
-		_log.Write($"{M} stream stopped ({reason}) — will restart if wanted");
+		_log.Write($"{LogTag} stream stopped ({reason}) — will restart if wanted");
 		IsRunning = false;
 		if (_wantRunning)
 		{
@@ -611,7 +611,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 		}
 
 		_whisperPartialTimer?.Dispose(); _whisperPartialTimer = null;
-		_log.Write($"{M} no local recognizer (whisper ready={_local.IsReady}, listen={_lang.ListenLanguage}); relying on realtime");
+		_log.Write($"{LogTag} no local recognizer (whisper ready={_local.IsReady}, listen={_lang.ListenLanguage}); relying on realtime");
 		_realtime.StartTurn();
 		RunDetached(_realtime.StartAsync(_lang.ListenLanguage), "realtime start");
 		_isRebuildingSpeech = false;
@@ -658,7 +658,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 			if (!_wantRunning) return;
 			if (!IsRunning)
 			{
-				_log.Write($"{M} watchdog: stream dead → restart");
+				_log.Write($"{LogTag} watchdog: stream dead → restart");
 				Start(QuestionListenerConstants.WatchdogRestartDelay);
 				return;
 			}
@@ -724,7 +724,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 		_currentUtterance = "";
 		LiveTranscript = "";
 		StatusText = Tr("已入队，继续听下一题…", "Queued — listening for next…");
-		_log.Write($"{M} enqueue Q chars={question.Length}");
+		_log.Write($"{LogTag} enqueue Q chars={question.Length}");
 		OnUtteranceReady?.Invoke(question);
 		BeginRecognition(force: true);
 	}
@@ -902,7 +902,7 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 		}
 		LastQuestion = text;
 		StatusText = Tr("已入队，继续听下一题…", "Queued — listening for next…");
-		_log.Write($"{M} enqueue Q(whisper) chars={text.Length}");
+		_log.Write($"{LogTag} enqueue Q(whisper) chars={text.Length}");
 		OnUtteranceReady?.Invoke(text);
 	}
 
@@ -926,13 +926,13 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 
 	/// <summary>Detach a Task and log (not swallow) faults.</summary>
 	private void RunDetached(Task task, string what) =>
-		task.ContinueWith(t => _log.Write($"{M} {what} failed: {t.Exception?.GetBaseException().Message}"),
+		task.ContinueWith(t => _log.Write($"{LogTag} {what} failed: {t.Exception?.GetBaseException().Message}"),
 			TaskContinuationOptions.OnlyOnFaulted);
 
 	#endregion
 }
 
-/// <summary>All tunable constants (kept together for direct parity review).</summary>
+/// <summary>All tunable constants, kept together.</summary>
 public static class QuestionListenerConstants
 {
 	public static readonly TimeSpan StreamReconnectDelay = TimeSpan.FromSeconds(1.2);

@@ -101,7 +101,7 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
     /// <summary>
     /// Missing preference counts as enabled.
     /// </summary>
-    private bool PremiumEnabled => _preferences.TryGetBool("com.dradavo.app.premiumRealtimeTranscriptionEnabled") ?? true;
+    private bool PremiumEnabled => _preferences.TryGetBool(RealtimeConstants.PremiumRealtimeEnabledKey) ?? RealtimeConstants.PremiumRealtimeEnabledDefault;
 
     public void Dispose()
     {
@@ -238,7 +238,7 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
                 // 960000 bytes is 30 s of 16 kHz mono 16-bit audio. The oldest frames are dropped
                 // first, and the turn is marked truncated so it defers to the local path instead
                 // of sending audio with its head missing.
-                while (_pendingAudioBytes > 960000 && _pendingAudio.Count > 0)
+                while (_pendingAudioBytes > RealtimeConstants.PendingAudioCapBytes && _pendingAudio.Count > 0)
                 {
                     var dropped = _pendingAudio[0];
                     _pendingAudio.RemoveAt(0);
@@ -252,7 +252,7 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
     }
 
     // 收尾：返回该轮转写（null = 调用方走本地链兜底）
-    public async Task<string?> FinishCurrentTurnAsync(int waitForFinalMs = 3000)
+    public async Task<string?> FinishCurrentTurnAsync(int waitForFinalMs = RealtimeConstants.DefaultWaitForFinalMs)
     {
         _acceptingAudio = false;
         if (_finalWaiter is not null)
@@ -276,7 +276,7 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
             return null;
         }
         // 4800 字节 = 150ms；不足直接跳过 commit
-        if (_turnAudioBytes < 4800)
+        if (_turnAudioBytes < RealtimeConstants.MinCommitBytes)
         {
             _log.Write($"[RealtimeTranscribe] turn too short ({_turnAudioBytes} bytes), skip commit");
             ResetTurnBuffers();
@@ -460,7 +460,7 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
     {
         switch (type)
         {
-            case "session.created":
+            case RealtimeConstants.EvtSessionCreated:
                 _log.Write($"[RealtimeTranscribe] ready in {Elapsed(_connectStartedAt)}s");
                 _readyTimeout?.Dispose();
                 _readyTimeout = null;
@@ -468,7 +468,7 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
                 FlushPendingAudio();
                 return;
 
-            case "conversation.item.input_audio_transcription.delta":
+            case RealtimeConstants.EvtTranscriptionDelta:
             {
                 if (JsonMap.String(evt, "item_id") is not { } tdItem || JsonMap.String(evt, "delta") is not { } delta) { return; }
                 if (OwnerOf(tdItem) is not { } turn) { LogReject(tdItem, null); return; }
@@ -482,7 +482,7 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
             }
 
             // 权威终稿
-            case "conversation.item.input_audio_transcription.completed":
+            case RealtimeConstants.EvtTranscriptionCompleted:
             {
                 if (JsonMap.String(evt, "item_id") is not { } itemId) { return; }
                 // Billing counts each completed item, rounded up to whole seconds and never
@@ -501,7 +501,7 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
                 break;
             }
 
-            case "conversation.item.input_audio_transcription.failed":
+            case RealtimeConstants.EvtTranscriptionFailed:
             {
                 if (JsonMap.String(evt, "item_id") is not { } failItem || OwnerOf(failItem) != _turnEpoch) { return; }
                 _log.Write("[RealtimeTranscribe] transcription failed for current turn");
@@ -509,7 +509,7 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
                 break;
             }
 
-            case "input_audio_buffer.committed":
+            case RealtimeConstants.EvtBufferCommitted:
             {
                 if (JsonMap.String(evt, "item_id") is not { } committed) { return; }
                 HandleCommitted(committed);
@@ -519,7 +519,7 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
                 HandleCleared();
                 break;
 
-            case "error":
+            case RealtimeConstants.EvtError:
             {
                 var err = JsonMap.Map(evt, "error");
                 string message = JsonMap.String(err, "message") ?? "realtime transcription error";
@@ -676,7 +676,7 @@ public sealed class RealtimeTranscribeService : IRealtimeTranscribe, INotifyProp
         _retiredItems.Add(itemId);
         // Keeps at most 64 retired ids. Evicting one also drops its text, bindings and ack flag,
         // so a very late event for it is resolved again as an unknown item.
-        while (_retiredItems.Count > 64)
+        while (_retiredItems.Count > RealtimeConstants.RetiredItemsCap)
         {
             var dropped = _retiredItems[0];
             _retiredItems.RemoveAt(0);

@@ -34,7 +34,7 @@ public static class ServiceCollectionExtensions
                     log?.Write(
                         "[RealtimeTranscribe] ⚠️ post 未传入且解析时没有同步上下文 → 调度器回调将就地执行"
                             + "（线程池线程上改状态：就绪超时 / 等最终稿 / 看门狗 / OnUtteranceReady）。"
-                            + "Mac 自测台是预期状态；真机上 40 应在接线处传 `投递.Post`，或在 UI 线程上做首次解析。");
+                            + "真机上应在接线处传投递器，或在 UI 线程上做首次解析。");
                 }
             }
             // A single holder means RealtimeTranscribeService and QuestionListener get the same

@@ -46,11 +46,11 @@ public sealed class TranscribeSessionService : ITranscribeSession
             ["token"] = token!,
             ["device_id"] = _device.DeviceId,
             ["language"] = LanguageCode(language),
-            ["mode"] = "premium_realtime",
+            ["mode"] = RealtimeConstants.SessionMode,
             ["app_version"] = $"{_appInfo.Version} ({_appInfo.Build})"
         };
 
-        var request = MakeRequest("/api/realtime-transcribe/session", body,
+        var request = MakeRequest(RealtimeConstants.SessionPath, body,
             RealtimeConstants.CreateSessionTimeout);
 
         HttpResponse response;
@@ -87,7 +87,7 @@ public sealed class TranscribeSessionService : ITranscribeSession
         return new RealtimeCredential(
             SessionId: sessionId!,
             ClientSecret: secret!,
-            Model: JsonMap.String(json, "model") ?? "gpt-live-transcribe",
+            Model: JsonMap.String(json, "model") ?? RealtimeConstants.DefaultModel,
             WebSocketUrl: websocket);
     }
 
@@ -124,7 +124,7 @@ public sealed class TranscribeSessionService : ITranscribeSession
         HttpRequest request;
         try
         {
-            request = MakeRequest("/api/realtime-transcribe/end", body, RealtimeConstants.EndSessionTimeout);
+            request = MakeRequest(RealtimeConstants.EndPath, body, RealtimeConstants.EndSessionTimeout);
         }
         catch (TranscribeSessionException)
         {
@@ -178,7 +178,7 @@ public sealed class TranscribeSessionService : ITranscribeSession
             ["seconds_used"] = Math.Max(0, secondsUsed)
         };
         // There is a single slot, so recording a new session overwrites an earlier unsettled one.
-        _preferences.SetMap("com.dradavo.app.pendingRealtimeSettlement", dict);
+        _preferences.SetMap(RealtimeConstants.PendingSettlementKey, dict);
     }
 
     /// <summary>
@@ -189,10 +189,10 @@ public sealed class TranscribeSessionService : ITranscribeSession
     /// </summary>
     private void ClearPending(string sessionId)
     {
-        var existing = _preferences.TryGetMap("com.dradavo.app.pendingRealtimeSettlement");
+        var existing = _preferences.TryGetMap(RealtimeConstants.PendingSettlementKey);
         if (existing is null) return;
         if (JsonMap.String(existing, "session_id") != sessionId) return;
-        _preferences.Remove("com.dradavo.app.pendingRealtimeSettlement");
+        _preferences.Remove(RealtimeConstants.PendingSettlementKey);
     }
 
     /// <summary>
@@ -201,7 +201,7 @@ public sealed class TranscribeSessionService : ITranscribeSession
     /// </summary>
     public void SettlePendingIfNeeded()
     {
-        var dict = _preferences.TryGetMap("com.dradavo.app.pendingRealtimeSettlement");
+        var dict = _preferences.TryGetMap(RealtimeConstants.PendingSettlementKey);
         if (dict is null) return;
         var sessionId = JsonMap.String(dict, "session_id");
         if (string.IsNullOrEmpty(sessionId)) return;
@@ -223,12 +223,12 @@ public sealed class TranscribeSessionService : ITranscribeSession
     {
         // A null result from Encrypt aborts request building, and EndSession then completes
         // without sending.
-        var sealed_ = _wire.Encrypt(body)
+        var sealedPayload = _wire.Encrypt(body)
             ?? throw SessionErrors.InvalidResponse();
-        var envelope = new Dictionary<string, object?> { ["v"] = 2, ["payload"] = sealed_ };
+        var envelope = new Dictionary<string, object?> { ["v"] = 2, ["payload"] = sealedPayload };
         return new HttpRequest(
             Method: "POST",
-            Url: "https://dradavo.example" + path,
+            Url: RealtimeConstants.LicenseBaseUrl + path,
             Headers: new Dictionary<string, string> { ["Content-Type"] = "application/json" },
             Body: Encoding.UTF8.GetBytes(JsonMap.Serialize(envelope)),
             Timeout: timeout);
@@ -240,8 +240,7 @@ public sealed class TranscribeSessionService : ITranscribeSession
         var root = JsonMap.Parse(data) ?? new Dictionary<string, object>();
         // A body without a string "payload" is returned as-is, treating it as plain JSON.
         if (JsonMap.String(root, "payload") is not { } payload) return root;
-        var inner = _wire.Decrypt(payload) ?? throw SessionErrors.InvalidResponse();
-        return inner;
+        return _wire.Decrypt(payload) ?? throw SessionErrors.InvalidResponse();
     }
 
     // ---- websocket url validation --------------------------------------------
@@ -252,13 +251,13 @@ public sealed class TranscribeSessionService : ITranscribeSession
     /// </summary>
     private Uri SafeWebSocketUrl(string? raw)
     {
-        var fallback = new Uri("wss://api.openai.com/v1/realtime?intent=transcription");
+        var fallback = new Uri(RealtimeConstants.DefaultWebSocketUrl);
         if (string.IsNullOrEmpty(raw)) return fallback;
         // Only the scheme and host are checked. Path, query and port from the response are kept as
         // given.
         if (Uri.TryCreate(raw, UriKind.Absolute, out var candidate) &&
             string.Equals(candidate.Scheme, "wss", StringComparison.OrdinalIgnoreCase) &&
-            string.Equals(candidate.Host, "api.openai.com", StringComparison.OrdinalIgnoreCase))
+            string.Equals(candidate.Host, RealtimeConstants.AllowedWebSocketHost, StringComparison.OrdinalIgnoreCase))
         {
             return candidate;
         }
