@@ -24,7 +24,7 @@ public sealed class 定时更新 : IDisposable
         // When disabled, _句柄 stays null, so 挂上了 is false and Dispose logs nothing.
         if (!检查器.开着)
         {
-            _日志?.Invoke("[更新] 功能关着（没配 manifest URL），不挂定时器。这是正常状态，mac 现在也是关着的。");
+            _日志?.Invoke("[更新] 功能关着（没配 manifest URL），不挂定时器。这是正常状态。");
             return;
         }
 
