@@ -73,15 +73,17 @@ internal sealed class StreamResampler
             _initialized = true;
         }
 
-        // int64 intermediate: positions may exceed int.MaxValue. The count is the number of
-        // output-grid points from this chunk's start to its end, so none falls between chunks.
-        var outputCount = (int)(((_inputFrames + src.Length) * _phaseCount + _sourceStep - 1) / _sourceStep
-            - (_inputFrames * _phaseCount + _sourceStep - 1) / _sourceStep);
+        // int64 intermediate: positions may exceed int.MaxValue. Output-grid points are numbered
+        // from the stream's start; the count is the number of them from this chunk's start to its
+        // end, so none falls between chunks.
+        var firstGridPoint = (_inputFrames * _phaseCount + _sourceStep - 1) / _sourceStep;
+        var endGridPoint = ((_inputFrames + src.Length) * _phaseCount + _sourceStep - 1) / _sourceStep;
+        var outputCount = (int)(endGridPoint - firstGridPoint);
         var output = new float[outputCount];
         // Positions are in units of 1/_phaseCount source sample. The value is the first
         // output-grid point at or after this chunk's start. Example at 48000 -> 16000 with 481
         // frames consumed: ceil(481 / 3) * 3 = 483, which gives offset 2 into the chunk.
-        var firstOutputPos = (_inputFrames * _phaseCount + _sourceStep - 1) / _sourceStep * _sourceStep;
+        var firstOutputPos = firstGridPoint * _sourceStep;
         for (var m = 0; m < outputCount; m++)
         {
             var firstOffset = (int)(firstOutputPos / _phaseCount - _inputFrames);
