@@ -8,7 +8,7 @@ namespace DradaVo.App.Composition;
 /// ★ 帧解析：一条消息可能跨多帧（`EndOfMessage == false`），这里攒完才推给上层。
 public sealed class WebSocket连接 : IWebSocketLink, IAsyncDisposable
 {
-    private ClientWebSocket _ws = new();
+    private ClientWebSocket _ws;
     private readonly Uri _url;
     private readonly IReadOnlyDictionary<string, string> _headers;
     private readonly SemaphoreSlim _连接锁 = new(1, 1);
@@ -19,7 +19,15 @@ public sealed class WebSocket连接 : IWebSocketLink, IAsyncDisposable
         _url = url ?? throw new ArgumentNullException(nameof(url));
         if (headers == null) throw new ArgumentNullException(nameof(headers));
         _headers = headers;
-        foreach (var kv in headers) _ws.Options.SetRequestHeader(kv.Key, kv.Value);
+        _ws = NewSocket();
+    }
+
+    /// <summary>A ClientWebSocket connects only once, so each connect attempt gets a fresh one with the same headers.</summary>
+    private ClientWebSocket NewSocket()
+    {
+        var ws = new ClientWebSocket();
+        foreach (var kv in _headers) ws.Options.SetRequestHeader(kv.Key, kv.Value);
+        return ws;
     }
 
     private async Task 确保连上(CancellationToken ct)
@@ -36,11 +44,9 @@ public sealed class WebSocket连接 : IWebSocketLink, IAsyncDisposable
         }
         catch (Exception ex)
         {
-            // A ClientWebSocket connects only once: the next attempt gets a fresh one with the same headers.
             _连接中 = null;
             _ws.Dispose();
-            _ws = new ClientWebSocket();
-            foreach (var kv in _headers) _ws.Options.SetRequestHeader(kv.Key, kv.Value);
+            _ws = NewSocket();
             throw 转(ex, ct);
         }
         finally { _连接锁.Release(); }
