@@ -424,12 +424,13 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 		if (pcm16.Length > 0) _realtime.AppendPcm16(pcm16);
 
 		var whisperMono = _whisperResampler.Process(mono);
+		// Frames louder than VoiceLevelThreshold count as speech and push back the silence commit.
+		if (AutoCommitEnabled && !IsCapturingQuestion && Level > QuestionListenerConstants.VoiceLevelThreshold) ArmSilenceTimer();
 		if (UseLocal)
 		{
 			_whisperSamples.AddRange(whisperMono);
-			WhisperTick(Level);
+			WhisperTick();
 		}
-		else if (AutoCommitEnabled && !IsCapturingQuestion && Level > QuestionListenerConstants.VoiceLevelThreshold) ArmSilenceTimer();
 	}
 
 	#region Stream lifecycle
@@ -744,10 +745,8 @@ public sealed class QuestionListener : IQuestionListener, System.ComponentModel.
 
 	private string Tr(string zh, string en) => _lang.UiLanguage == AppLang.En ? en : zh;
 
-	private void WhisperTick(float level)
+	private void WhisperTick()
 	{
-		// Frames louder than VoiceLevelThreshold count as speech and push back the silence commit.
-		if (AutoCommitEnabled && !IsCapturingQuestion && level > QuestionListenerConstants.VoiceLevelThreshold) ArmSilenceTimer();
 		if (IsCapturingQuestion)
 		{
 			// 640000 samples is 40 s. While capturing, the buffer is rolled into a segment so a
