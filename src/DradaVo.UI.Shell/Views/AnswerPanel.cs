@@ -10,7 +10,7 @@ using DradaVo.Core.Contracts;
 using DradaVo.UI.Shell.Pure;
 
 /// <summary>
-/// 答案面板：RichAnswerView 放在滚动区里。流式文本按 StreamRefreshThrottle 节流刷新、经 DisplayText 截顶；
+/// 答案面板：RichAnswerView 放在滚动区里（截顶由它按 DisplayText 做）。流式文本按 StreamRefreshThrottle 节流刷新；
 /// 被节流掉的最后一帧由定时器补上，最终一帧立即刷新。顶栏的「复制全部」按 AnswerCopy 取整段。
 /// 显示的是编排器状态里最近变了的那一段：题目答案 AnswerText 或截图答案 ScreenshotAnswerText；
 /// 对应的分析结束时就是最终一帧。
@@ -146,7 +146,7 @@ public sealed class AnswerPanel : UserControl, IPanelContent
         }
     }
 
-    private void Flush() => _view.AnswerText = DisplayText.Cap(_latest);
+    private void Flush() => _view.AnswerText = _latest;
 
     public void OnAttached() => Flush();
 
